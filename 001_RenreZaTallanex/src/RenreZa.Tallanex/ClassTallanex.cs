@@ -1,0 +1,5 @@
+namespace RenreZa.Tallanex;
+
+public partial class ClassTallanex
+{
+}

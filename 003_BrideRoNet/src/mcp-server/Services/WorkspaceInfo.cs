@@ -1,0 +1,6 @@
+namespace BrideRo.Net.McpServer.Services;
+
+/// <summary>
+/// 工作空间信息
+/// </summary>
+public record WorkspaceInfo(string Id, string RootPath);
