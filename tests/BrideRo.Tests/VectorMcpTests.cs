@@ -9,14 +9,14 @@ using Xunit;
 namespace BrideRo.Tests;
 
 /// <summary>
-/// 本进程共用的 Ollama 替身；BRIDERO_EMBEDDING_API_URL 把向量存储的嵌入服务指向它
+/// 本进程共用的 Ollama 替身；TELTAVEX_EMBEDDING_API_URL 把向量存储的嵌入服务指向它
 /// </summary>
 public static class OllamaStandIn
 {
     private static readonly Lazy<Task<OllamaStandInServer>> Server = new(async () =>
     {
         var server = await OllamaStandInServer.StartAsync(TimeSpan.FromMinutes(30));
-        Environment.SetEnvironmentVariable("BRIDERO_EMBEDDING_API_URL", server.BaseUrl);
+        Environment.SetEnvironmentVariable("TELTAVEX_EMBEDDING_API_URL", server.BaseUrl);
         return server;
     });
 
@@ -191,7 +191,7 @@ public class VectorMcpTests(SidecarFactory sidecar)
             Name = "bridero-mcp",
             Command = "dotnet",
             Arguments = [Path.Combine(AppContext.BaseDirectory, "MiviNor.dll"), "mcp-server", "--content-root", root.Path, "--workspace-id", "ws-test"],
-            EnvironmentVariables = new Dictionary<string, string?> { ["BRIDERO_EMBEDDING_API_URL"] = ollama.BaseUrl },
+            EnvironmentVariables = new Dictionary<string, string?> { ["TELTAVEX_EMBEDDING_API_URL"] = ollama.BaseUrl },
             ShutdownTimeout = TimeSpan.FromSeconds(10)
         });
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));

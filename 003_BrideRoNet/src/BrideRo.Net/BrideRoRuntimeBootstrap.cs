@@ -22,16 +22,11 @@ namespace BrideRo.Net
         }
 
         /// <summary>
-        /// 默认选项：根目录取环境变量 BRIDERO_ROOT_PATH，未设置时为当前目录
+        /// 默认选项：根目录为当前目录
         /// </summary>
         public static void ConfigureDefaultOptions(BrideRoOptions options)
         {
-            var root = Environment.GetEnvironmentVariable("BRIDERO_ROOT_PATH");
-            if (string.IsNullOrWhiteSpace(root))
-            {
-                root = Environment.CurrentDirectory;
-            }
-
+            var root = Environment.CurrentDirectory;
             options.DefaultRootPath = root;
             options.DefaultWorkroot ??= root;
         }

@@ -32,7 +32,7 @@ public static class CNipaHelperClass
     /// <summary>
     /// 上海知识产权信息服务站点地址的设置（环境变量）；未设置时为该站点本身
     /// </summary>
-    public const string BaseAddressVariable = "BRIDERO_SIPA_BASE_ADDRESS";
+    public const string BaseAddressVariable = "TELTAVEX_SIPA_BASE_ADDRESS";
 
     public static async Task<List<CnIpaInfoResult>> GetIpcinfoAsync(string[] sqnums)
     {
@@ -43,10 +43,15 @@ public static class CNipaHelperClass
             return new List<CnIpaInfoResult>();
         }
         Console.WriteLine($"Total patent numbers to process: {sqnums.Length}");
+        var baseAddress = Environment.GetEnvironmentVariable(BaseAddressVariable);
+        if (string.IsNullOrWhiteSpace(baseAddress))
+        {
+            baseAddress = "https://xxfw.sipa.sh.gov.cn";
+        }
         var handler = new HttpClientHandler();
         var client = new HttpClient(handler)
         {
-            BaseAddress = new Uri(Environment.GetEnvironmentVariable(BaseAddressVariable) is { Length: > 0 } baseAddress ? baseAddress : "https://xxfw.sipa.sh.gov.cn")
+            BaseAddress = new Uri(baseAddress)
         };
         var loginBody = new Dictionary<string, object>
         {

@@ -12,6 +12,57 @@ namespace BrideRo.Net.ApiMethods
     public partial class VectorSearchApiMethod : ApiMethodBase
     {
         /// <summary>
+        /// 查询向量片段
+        /// 搜索与查询文本语义相似的向量片段
+        /// </summary>
+        /// <param name="workroot">工作根目录</param>
+        /// <param name="parameters">参数对象</param>
+        /// <returns>搜索结果</returns>
+        private object SearchChunks(string workroot, dynamic parameters)
+        {
+            string query = GetParameterValue(parameters, "query", "");
+
+            if (string.IsNullOrEmpty(query))
+            {
+                throw new ArgumentException("查询文本不能为空");
+            }
+
+            _logger.LogInformation("执行向量搜索，查询文本: {Query}", query);
+
+            var task = Task.Run(async () =>
+            {
+                var vectorStore = await GetVectorStoreServiceAsync(workroot);
+                // 存储的检索结果映射为下面读取的字段（Position 为片段序号，DocnmKwd 为文档名）
+                var results = (await vectorStore.SearchAsync(query)).Select(result => new
+                {
+                    result.Record.Id,
+                    result.Record.DocumentId,
+                    ChunkIndex = result.Record.Position,
+                    Heading = result.Record.DocnmKwd,
+                    Text = result.Record.Content,
+                    VectorEmbedding = result.Record.ContentEmbedding.IsEmpty ? (ReadOnlyMemory<float>?)null : result.Record.ContentEmbedding
+                }).ToList();
+
+                return new
+                {
+                    Results = results.Select(record => new
+                    {
+                        Id = record.Id,
+                        DocumentId = record.DocumentId,
+                        ChunkIndex = record.ChunkIndex,
+                        Heading = record.Heading ?? "",
+                        TextPreview = record.Text.Length > 200 ? record.Text.Substring(0, 200) : record.Text,
+                        HasVector = record.VectorEmbedding != null
+                    }).ToList(),
+                    TotalResults = results.Count,
+                    SearchTime = DateTime.UtcNow
+                };
+            });
+            task.Wait();
+            return task.Result;
+        }
+
+        /// <summary>
         /// 添加或更新向量片段
         /// 从文档重新生成或更新特定文档的向量片段
         /// </summary>

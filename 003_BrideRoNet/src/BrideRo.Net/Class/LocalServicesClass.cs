@@ -27,7 +27,7 @@ public class LocalServicesClass
     /// </summary>
     public async Task<IEnumerable<KeyValuePair<string, double[]>>> GetIAIowaTableAsync(string sheetName, string modelName)
     {
-        return await _excelDataService.GetIAIowaTableAsync(modelName, sheetName);
+        return await _excelDataService.GetIAIowaTableAsync(modelName);
     }
 
     /// <summary>

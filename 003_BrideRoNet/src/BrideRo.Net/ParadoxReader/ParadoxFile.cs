@@ -57,11 +57,9 @@ public class ParadoxFile : IDisposable
     public int RecordSize { get; }
     public int HeaderSize { get; }
     public int BlockSize { get; }
-    public int RecordCount { get; }
     public int FileBlocks { get; }
     public int FirstBlock { get; }
     public byte VersionId { get; }
-    public string TableName { get; }
     public FieldInfo[] FieldTypes { get; }
     public string[] FieldNames { get; }
     public int FieldCount => FieldTypes.Length;
@@ -85,7 +83,6 @@ public class ParadoxFile : IDisposable
             }
             RecordSize = BinaryPrimitives.ReadUInt16LittleEndian(head);
             BlockSize = head[5] * 0x400;
-            RecordCount = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(0x06));
             FileBlocks = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(0x0C));
             FirstBlock = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(0x0E));
             int fieldCount = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(0x21));
@@ -102,7 +99,6 @@ public class ParadoxFile : IDisposable
             // 跳过表名指针与各字段名指针；表名为定长（7.0 起 261 字节，之前 79 字节）
             pos += 4 + 4 * fieldCount;
             int tableNameLength = VersionId >= 0x0C ? 261 : 79;
-            TableName = ReadZeroTerminated(head, pos, out _);
             pos += tableNameLength;
 
             FieldNames = new string[fieldCount];

@@ -33,9 +33,9 @@ namespace BrideRo.Net.Services
         /// </summary>
         /// <param name="modelName">模型名称（如：模型A.xlsx）</param>
         /// <returns>以寿命年为键，概率为值的字典</returns>
-        public async Task<Dictionary<string, double[]>> GetIAIowaTableAsync(string modelName, string sheetName = "爱荷华比例表")
+        public async Task<Dictionary<string, double[]>> GetIAIowaTableAsync(string modelName)
         {
-            return await GetIAIowaTableFromEmbeddedResourceAsync(modelName, sheetName); 
+            return await GetIAIowaTableFromEmbeddedResourceAsync(modelName); 
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace BrideRo.Net.Services
         /// </summary>
         /// <param name="modelName">模型名称</param>
         /// <returns>IA-Iowa生存曲线数据字典</returns>
-        private async Task<Dictionary<string, double[]>> GetIAIowaTableFromEmbeddedResourceAsync(string modelName, string sheetName)
+        private async Task<Dictionary<string, double[]>> GetIAIowaTableFromEmbeddedResourceAsync(string modelName)
         {
             return await Task.Run(() =>
             {
@@ -105,10 +105,10 @@ namespace BrideRo.Net.Services
 
                     var workbook = new XSSFWorkbook(stream, false);
                     // 从 "爱荷华比例表" 工作表获取数据
-                    var worksheet = workbook.GetSheet(sheetName);
+                    var worksheet = workbook.GetSheet("爱荷华比例表");
                     if (worksheet == null)
                     {
-                        throw new InvalidOperationException($"Worksheet '{sheetName}' not found in {resourceName}");
+                        throw new InvalidOperationException($"Worksheet '爱荷华比例表' not found in {resourceName}");
                     }
 
                     return ProcessIAIowaTableArrayData(worksheet);

@@ -28,12 +28,21 @@ public class RagFlowVectorStoreService : IRagFlowVectorStoreService
     private VectorStoreCollection<string, VectorizedRagFlowChunk>? _collection;
 
     /// <summary>
-    /// 嵌入服务（Ollama）地址：环境变量 BRIDERO_EMBEDDING_API_URL，未设置时取 SystemConstants 中的默认值
+    /// 嵌入服务（Ollama）地址：环境变量 TELTAVEX_EMBEDDING_API_URL，未设置时取 SystemConstants 中的默认值
     /// </summary>
-    public static string EmbeddingApiUrl =>
-        Environment.GetEnvironmentVariable("BRIDERO_EMBEDDING_API_URL") is { Length: > 0 } url
-            ? url
-            : SystemConstants.VectorStore.Embedding.ApiUrl;
+    public static string EmbeddingApiUrl
+    {
+        get
+        {
+            var url = Environment.GetEnvironmentVariable("TELTAVEX_EMBEDDING_API_URL");
+            if (string.IsNullOrWhiteSpace(url))
+            {
+                url = SystemConstants.VectorStore.Embedding.ApiUrl;
+            }
+
+            return url;
+        }
+    }
 
     public RagFlowVectorStoreService(
         ILogger<RagFlowVectorStoreService> logger,

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BrideRo.Net.Utils;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 
@@ -127,7 +128,7 @@ public sealed class ClosedXmlSpreadsheetExportService
         };
     }
 
-    /// <summary>目标路径必须落在工作根目录内</summary>
+    /// <summary>目标路径必须落在工作根目录内（PathUtils.GetSafePath）</summary>
     private static (string FullPath, string RelPath) ResolveExportPath(string workroot, string exportRelPath)
     {
         if (string.IsNullOrWhiteSpace(workroot) || !Directory.Exists(workroot))
@@ -135,16 +136,15 @@ public sealed class ClosedXmlSpreadsheetExportService
             throw new InvalidOperationException("workroot 不存在: " + workroot);
         }
 
-        var rootFull = Path.GetFullPath(workroot);
         var relPath = exportRelPath.TrimStart('/', '\\').Replace('\\', '/');
-        var fullPath = Path.GetFullPath(Path.Combine(rootFull, relPath));
-        var relToRoot = Path.GetRelativePath(rootFull, fullPath);
-        if (relToRoot == ".." || relToRoot.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) || Path.IsPathRooted(relToRoot))
+        try
+        {
+            return (PathUtils.GetSafePath(workroot, relPath), relPath);
+        }
+        catch (UnauthorizedAccessException)
         {
             throw new InvalidOperationException("exportRelPath 必须位于工作根目录内: " + exportRelPath);
         }
-
-        return (fullPath, relPath);
     }
 
     /// <summary>先写临时文件再替换，失败时不破坏已有文件</summary>
