@@ -82,6 +82,8 @@ public class AccountDbTests(SidecarFactory sidecar)
         Assert.Equal([1300, 0, 100, 1200], rows["1001-03"]); // 缺日期的分录取同一凭证的日期
         Assert.Equal([1200, 0, 0, 1200], rows["1001-12"]);
         Assert.Equal([-800, 100, 0, -700], rows["6001-03"]);
+        var nulls = await sidecar.InvokeAsync("Sqlite", root.Path, new { dbPath = "acc.sqlite", sql = "SELECT kmdm, sh FROM jzpz WHERE incno = 1 AND pzbh = 1" });
+        Assert.Equal(JTokenType.Null, nulls["data"]![0]!["sh"]!.Type); // SQL NULL 回 null，不是 {}
 
         var aux = AccountDatabase.SqliteExecuteQuery(root.File("acc.sqlite"),
             "SELECT TC_END_BALANCE, AUX_DETAIL FROM IAM_AUX_BALANCE WHERE ACC_CODE = '1001' AND ACC_MONTH = '12'");

@@ -56,7 +56,11 @@ insert into t_Customer values('K9','宜家家居');";
     public async Task Standard_package_imports_into_an_account_sqlite()
     {
         using var root = new TempRoot();
-        MakeArchive(root.File("a.sjc"), StandardPackage);
+        // 第 1 行同时挂客户与部门：t_hsmx 每个辅助类型一行，各带整行金额
+        MakeArchive(root.File("a.sjc"), StandardPackage + @"
+insert into t_hsmx values(2023,3,'记','1',1,'1122','bm','D01',200,0);
+insert into c_hsxm_lx values('bm','部门');
+insert into c_hsxm_zdb values('bm','D01','销售部');");
 
         var result = await sidecar.InvokeAsync("Tallanex", root.Path, new { filePath = "a.sjc", tempdb = "tmp" });
 
@@ -69,6 +73,10 @@ insert into t_Customer values('K9','宜家家居');";
         Assert.Equal("1122:应收账款:1|2202:应付账款:2", Query(db, "select kmdm||':'||kmmc||':'||km_yefx from km order by kmdm"));
         Assert.Equal("1122:50.0|2202:-40.0", Query(db, "select kmdm||':'||ncye from kmye order by kmdm"));
         Assert.Equal("1122:借:200.0|2202:贷:200.0", Query(db, "select kmdm||':'||jd||':'||rmb from jzpz order by kmdm"));
+        Assert.Equal("1122:bm.D01|kh.C01", Query(db, "select j.kmdm||':'||d.hsxm_bm||'|'||d.hsxm_kh from jzpz j join t_itemdetail d on d.fdetailid = j.fdetailid"));
+        var aux = Query(db, "select ifnull(AUX_DETAIL,'') from IAM_VOUCHER where ACC_CODE='1122'");
+        Assert.Contains("销售部", aux);
+        Assert.Contains("甲客户", aux);
         Assert.Equal("50.0:250.0", Query(db, "select TC_BEGIN_BALANCE||':'||TC_END_BALANCE from IAM_BALANCE where ACC_CODE='1122' and ACC_MONTH='03'"));
         // 只出现在辅助期初里的乙客户也要有辅助余额
         Assert.Equal("乙客户|甲客户", Query(db, "select distinct json_extract(AUX_DETAIL,'$[0].ITEM_NAME') from IAM_AUX_BALANCE order by 1"));

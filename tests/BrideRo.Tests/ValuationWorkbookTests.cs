@@ -61,6 +61,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         });
 
         Assert.True((bool)result["success"]! && (bool)result["data"]!["success"]!, result.ToString());
+        Assert.DoesNotContain(result["data"]!["warnings"]!, w => ((string)w!).Contains("评估基准日为空"));
         using var workbook = new XLWorkbook(root.File("archives/申报表.xlsm"));
         var cash = workbook.Worksheet("3-1-1现金");
         Assert.Equal(XLWorksheetVisibility.Visible, cash.Visibility);
@@ -100,7 +101,8 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
     public async Task DcfBase_export_fills_report_lines_scaled_by_amount_scale()
     {
         using var root = new TempRoot();
-        CreateAccountDb(root, "acc.sqlite", Balances);
+        // 带库存股（借方）且平衡的帐套：资产 512345.67 = 负债 80000 + 实收资本 442345.67 − 库存股 10000
+        CreateAccountDb(root, "acc.sqlite", [.. Balances[..4], ("4001", "实收资本", "贷", "1", 442345.67m), ("4201", "库存股", "借", "1", 10000m)]);
         CreateAccountDb(root, "prev.sqlite", ("1001", "库存现金", "借", "1", 1000m));
 
         var result = await sidecar.InvokeAsync("DcfBaseExport", root.Path, new
@@ -123,6 +125,8 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         Assert.Equal(80d, report.Cell("F55").GetDouble());     // 贷方 80000，负债取正
         Assert.Equal(1d, report.Cell("E15").GetDouble());      // 前1年取自 periodAccounts 指定的帐套
         Assert.True(report.Cell("C15").IsEmpty());             // 前3年未配置，留空
+        Assert.Equal(-10d, report.Cell("F82").GetDouble());    // 减：库存股 以负数写入
+        Assert.Equal("平衡", report.Cell("F92").GetString());  // 模板的检查公式
         Assert.Equal(0.001, (double)data["amountScale"]!);
     }
 

@@ -261,7 +261,7 @@ public static class AccountTallanexClass
                 zy TEXT, jd TEXT, rmb REAL, sl REAL, incno TEXT, fjzs INTEGER,
                 sr TEXT, sh TEXT, jzr TEXT, dfkm TEXT, fdetailid INTEGER);");
 
-        // t_hsmx 按分录键 (VKey) 把辅助组合聚合为一个 fdetailid，并累计借贷发生额用于核对
+        // t_hsmx 按分录键 (VKey) 把辅助组合聚合为一个 fdetailid；每个辅助类型一行、各带整条分录的借贷发生额，取其（不累加）用于核对
         var hsmxMap = new Dictionary<string, (int id, double jffse, double dffse)>();
         if (hasCol("t_hsmx", "hsxmlxbh"))
         {
@@ -274,7 +274,7 @@ public static class AccountTallanexClass
                 if (string.IsNullOrEmpty(combo.Item1) || string.IsNullOrEmpty(combo.Item2)) continue;
                 if (!hsmxAgg.TryGetValue(key, out var a)) hsmxAgg[key] = a = (new SortedSet<(string, string)>(), 0, 0);
                 a.combo.Add(combo);
-                hsmxAgg[key] = (a.combo, a.jffse + ToDouble(row[8]), a.dffse + ToDouble(row[9]));
+                hsmxAgg[key] = (a.combo, ToDouble(row[8]), ToDouble(row[9]));
             }
             foreach (var kv in hsmxAgg)
             {

@@ -588,7 +588,7 @@ $@"
                         var row = new Dictionary<string, object>();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            row[reader.GetName(i)] = reader.GetValue(i);
+                            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
                         }
                         results.Add(row);
                     }

@@ -72,8 +72,8 @@ public sealed class AssetDeclarationExportService
                 AssetDeclarationResources.LoadTemplate() ?? throw new InvalidOperationException("找不到嵌入资源 'Templates.AssetDeclarationTemplate.xlsm'，请确认 BrideRo.Net.csproj 已 <EmbeddedResource> 包含该模板。"));
             using var wb = new XLWorkbook(tplMs);
 
-            CheckAndFillBaselineDate(wb, result);
             FillCoverInfo(wb, req, result.BaselineDate!);
+            CheckAndFillBaselineDate(wb, result);
 
             var effectiveMappings = ApplyMappingOverrides(DeclarationMappings.Active, req.SheetAccCodeOverrides, log);
             effectiveMappings = ApplyProvisionMappingOverrides(effectiveMappings, req.SheetProvisionAccCodeOverrides, log);
