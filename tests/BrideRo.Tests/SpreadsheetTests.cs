@@ -19,8 +19,8 @@ public class SpreadsheetTests(SidecarFactory sidecar)
         "{\"Workbook\":{\"sheets\":[{\"name\":\"表1\",\"rows\":[{\"cells\":[{\"value\":\"名称\"},{\"value\":\"数量\"}]}," +
         "{\"cells\":[{\"value\":\"甲\"},{\"value\":\"3\"}]},{\"cells\":[{\"value\":\"合计\"},{\"formula\":\"=B2*2\",\"value\":\"6\"}]}]}]}}";
 
-    // 标题（合并）、序号表头、明细行、合计行；可另加一张表
-    private static byte[] Ledger(string sheet, string[] items, string? extraSheet = null)
+    // 标题（合并）、序号表头、明细行（金额用内置格式 4 "#,##0.00"）、合计行；可另加一张表、标题旁的日期
+    private static byte[] Ledger(string sheet, string[] items, string? extraSheet = null, DateTime? date = null)
     {
         using var workbook = new XLWorkbook();
         var ws = workbook.Worksheets.Add(sheet);
@@ -34,8 +34,13 @@ public class SpreadsheetTests(SidecarFactory sidecar)
             ws.Cell(3 + i, 1).Value = i + 1;
             ws.Cell(3 + i, 2).Value = items[i];
             ws.Cell(3 + i, 3).Value = (i + 1) * 100;
+            ws.Cell(3 + i, 3).Style.NumberFormat.NumberFormatId = 4;
         }
         ws.Cell(3 + items.Length, 1).Value = "合计";
+        if (date != null)
+        {
+            ws.Cell(1, 4).Value = date.Value; // ClosedXML 给内置日期格式 14
+        }
         if (extraSheet != null)
         {
             workbook.Worksheets.Add(extraSheet).Cell(1, 1).Value = "备注";
@@ -90,7 +95,7 @@ public class SpreadsheetTests(SidecarFactory sidecar)
     {
         using var root = new TempRoot();
         var result = await sidecar.InvokeAsync("ExcelHelperClass.SpreadSheetOpen", root.Path,
-            new { content = Convert.ToBase64String(Ledger("明细", ["房屋"])), fileName = "a.xlsx" });
+            new { content = Convert.ToBase64String(Ledger("明细", ["房屋"], date: new DateTime(2024, 3, 5))), fileName = "a.xlsx" });
 
         var sheet = JObject.Parse((string)result["message"]!)["Workbook"]!["sheets"]![0]!;
         Assert.Equal("明细", (string)sheet["name"]!);
@@ -98,6 +103,18 @@ public class SpreadsheetTests(SidecarFactory sidecar)
         Assert.Equal("资产明细表", (string)title["value"]!);
         Assert.Equal(3, (int)title["colSpan"]!);
         Assert.Equal("房屋", (string)sheet["rows"]![2]!["cells"]![1]!["value"]!);
+        Assert.Equal("#,##0.00", (string)sheet["rows"]![2]!["cells"]![2]!["format"]!);
+        var date = sheet.SelectToken("rows[0].cells[?(@.index == 3)]")!;
+        Assert.Equal(new DateTime(2024, 3, 5).ToOADate(), (double)date["value"]!);
+        Assert.Equal("mm-dd-yy", (string)date["format"]!);
+
+        // 原样存回：日期仍是带日期格式的数字，金额仍是内置格式
+        var saved = JObject.Parse((string)(await sidecar.InvokeAsync("ExcelHelperClass.SpreadSheetToExcel", root.Path,
+            new { fileName = "a.xlsx", JSONData = (string)result["message"]! }))["message"]!);
+        using var workbook = ReadXlsx((string)saved["content"]!);
+        var ws = workbook.Worksheet("明细");
+        Assert.Equal(new DateTime(2024, 3, 5), ws.Cell(1, 4).GetDateTime());
+        Assert.Equal(4, ws.Cell(3, 3).Style.NumberFormat.NumberFormatId);
     }
 
     [Fact]
@@ -132,6 +149,7 @@ public class SpreadsheetTests(SidecarFactory sidecar)
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var sheet = JObject.Parse(await response.Content.ReadAsStringAsync())["Workbook"]!["sheets"]![0]!;
         Assert.Equal("房屋", (string)sheet["rows"]![2]!["cells"]![1]!["value"]!);
+        Assert.Equal("#,##0.00", (string)sheet["rows"]![2]!["cells"]![2]!["format"]!);
     }
 
     [Fact]

@@ -19,6 +19,16 @@ namespace Syncfusion.EJ2.Spreadsheet
         private static double PointsToPixels(double points) => Math.Round(points * 96 / 72);
         private static double PixelsToPoints(double pixels) => pixels * 72 / 96;
 
+        // 内置数字格式（ECMA-376 第 1 部分 §18.8.30，与语言无关的部分）：xlsx 里只存编号，不存格式文本。
+        private static readonly Dictionary<int, string> BuiltInFormats = new()
+        {
+            [1] = "0", [2] = "0.00", [3] = "#,##0", [4] = "#,##0.00", [9] = "0%", [10] = "0.00%", [11] = "0.00E+00",
+            [12] = "# ?/?", [13] = "# ??/??", [14] = "mm-dd-yy", [15] = "d-mmm-yy", [16] = "d-mmm", [17] = "mmm-yy",
+            [18] = "h:mm AM/PM", [19] = "h:mm:ss AM/PM", [20] = "h:mm", [21] = "h:mm:ss", [22] = "m/d/yy h:mm",
+            [37] = "#,##0 ;(#,##0)", [38] = "#,##0 ;[Red](#,##0)", [39] = "#,##0.00;(#,##0.00)", [40] = "#,##0.00;[Red](#,##0.00)",
+            [45] = "mm:ss", [46] = "[h]:mm:ss", [47] = "mmss.0", [48] = "##0.0E+0", [49] = "@"
+        };
+
         internal static JObject ToModel(XLWorkbook workbook, WorkbookParseOptions options)
         {
             var sheets = new JArray();
@@ -119,9 +129,14 @@ namespace Syncfusion.EJ2.Spreadsheet
             {
                 model["value"] = value.GetBoolean();
             }
+            else if (value.IsDateTime || value.IsTimeSpan)
+            {
+                // 日期/时间按表格组件的存法：序列号（数字），格式见下
+                model["value"] = ClosedXmlRange.NumberToken(value.IsDateTime ? value.GetDateTime().ToOADate() : value.GetTimeSpan().TotalDays);
+            }
             else if (!value.IsBlank)
             {
-                // 文本、错误值、日期/时间都按显示的文本给出
+                // 文本、错误值按显示的文本给出
                 model["value"] = ClosedXmlRange.SafeText(cell);
             }
 
@@ -130,9 +145,13 @@ namespace Syncfusion.EJ2.Spreadsheet
                 model["formula"] = "=" + cell.FormulaA1;
             }
 
-            if (!options.IgnoreFormat && !value.IsDateTime && !value.IsTimeSpan)
+            if (!options.IgnoreFormat)
             {
                 var format = cell.Style.NumberFormat.Format;
+                if (string.IsNullOrEmpty(format))
+                {
+                    BuiltInFormats.TryGetValue(cell.Style.NumberFormat.NumberFormatId, out format);
+                }
                 if (!string.IsNullOrEmpty(format) && format != "General")
                 {
                     model["format"] = format;
@@ -300,7 +319,10 @@ namespace Syncfusion.EJ2.Spreadsheet
             var format = (string)model["format"];
             if (!string.IsNullOrEmpty(format) && format != "General")
             {
-                target.Style.NumberFormat.Format = format;
+                // 内置格式照 Excel 的做法按编号写回（14 等日期格式在 Excel 里随区域显示）
+                var builtInId = BuiltInFormats.FirstOrDefault(f => f.Value == format).Key;
+                if (builtInId > 0) target.Style.NumberFormat.NumberFormatId = builtInId;
+                else target.Style.NumberFormat.Format = format;
             }
 
             if (model["style"] is JObject style)
