@@ -1,6 +1,7 @@
 using System.Dynamic;
 using System.Text;
 using BrideRo.Net;
+using BrideRo.Net.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -63,11 +64,17 @@ public class CoreDispatchTests(SidecarFactory sidecar)
         Assert.False((bool)missingRoot["success"]!);
         Assert.False(string.IsNullOrEmpty((string?)missingRoot["message"]));
     }
+}
 
+/// <summary>
+/// 桌面（edge）宿主入口：进程中尚无 sidecar 时，GreetClass 按自己的 InitializeHost 建主机，与桌面应用相同
+/// </summary>
+[Collection("desktop")]
+public class DesktopHostTests
+{
     [Fact]
     public async Task Desktop_host_entry_calls_back_and_dispatches()
     {
-        sidecar.CreateClient().Dispose();
         var received = new List<object>();
         dynamic input = new ExpandoObject();
         input.ipcFunction = (Func<dynamic, Task<dynamic>>)(message =>
@@ -79,6 +86,8 @@ public class CoreDispatchTests(SidecarFactory sidecar)
         var greeting = (string)await new GreetClass().TellMeTimeofNow(input);
         Assert.Contains("The current time is", greeting);
         Assert.Single(received);
+        // 只有 InitializeHost 自建了主机，GetHost() 才非空，且调用走的正是该主机里的服务
+        Assert.Same(GreetClass.GetHost()?.Services.GetService(typeof(IBrideRoService)), GreetClass.GetService());
 
         using var root = new TempRoot();
         dynamic call = new ExpandoObject();
@@ -87,5 +96,6 @@ public class CoreDispatchTests(SidecarFactory sidecar)
         call.@params = new ExpandoObject();
         var result = JObject.FromObject(await new GreetClass().DotNetApi(call));
         Assert.True((bool)result["Success"]!);
+        await GreetClass.DisposeAsync();
     }
 }

@@ -139,23 +139,22 @@ public class DocumentEditorTests(SidecarFactory sidecar)
     {
         using var client = sidecar.CreateClient();
         var password = Convert.ToBase64String(Encoding.UTF8.GetBytes("审计2024"));
-        var saltA = Convert.ToBase64String(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray());
+        var saltA = Convert.ToBase64String(Enumerable.Range(0, 16).Select(i => (byte)i).ToArray());
         var saltB = Convert.ToBase64String(new byte[16]);
 
         async Task<string[]> HashAsync(string salt)
         {
             var response = await client.PostAsJsonAsync("/api/documenteditor/RestrictEditing",
-                new { passwordBase64 = password, saltBase64 = salt, spinCount = 1000 });
+                new { passwordBase64 = password, saltBase64 = salt, spinCount = 100000 });
             return (await response.Content.ReadFromJsonAsync<string[]>())!;
         }
 
         var first = await HashAsync(saltA);
-        var again = await HashAsync(saltA);
         var otherSalt = await HashAsync(saltB);
 
-        Assert.Equal(64, Convert.FromBase64String(first[0]).Length);
+        // SHA-512（ISO/IEC 29500 旧式密码密钥法），以 Python hashlib 独立算得
+        Assert.Equal("DOcB4Ezn1G7qDKfubXLZjzoeeKkkkZY4bwtTqNdi3LaJT6ww+ToXXV4dgNmpeu/rnZclp0DRduhpg8UM0XHYKg==", first[0]);
         Assert.Equal(saltA, first[1]);
-        Assert.Equal(first[0], again[0]);
         Assert.NotEqual(first[0], otherSalt[0]);
     }
 

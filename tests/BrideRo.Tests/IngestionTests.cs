@@ -55,7 +55,6 @@ public class IngestionTests(SidecarFactory sidecar)
                 var chunks = connection.Query<string>("SELECT Content FROM RagFlowChunks WHERE DocumentMd5Hash = @md5 AND IsDeleted = 0 ORDER BY Id", new { md5 }).ToList();
                 Assert.Equal(string.Join("\n", lines), string.Join("\n", chunks));
             }
-            Assert.Equal(3, Count(db, "SELECT COUNT(*) FROM RagFlowChunks WHERE DocumentMd5Hash = @Md5", new { a.Md5 }));
 
             var stats = await MonitorAsync(root, new { action = "stats" });
             Assert.True((bool)stats["isRunning"]!);

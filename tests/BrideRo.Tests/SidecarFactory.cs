@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -12,9 +14,24 @@ namespace BrideRo.Tests;
 /// </summary>
 public sealed class SidecarFactory : WebApplicationFactory<Program>
 {
+    /// <summary>
+    /// 回环上一个随即关闭的端口：Spreadsheet Open 第 3 步的转发立即被拒绝，任何测试都不会把文件发到在线服务
+    /// </summary>
+    private static readonly string ClosedRemoteOpenUrl = ClosedLoopbackUrl();
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("BrideRo:EnableVectorStore", "false");
+        builder.UseSetting("Spreadsheet:RemoteOpenUrl", ClosedRemoteOpenUrl);
+    }
+
+    private static string ClosedLoopbackUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}/open";
     }
 
     /// <summary>
@@ -29,8 +46,20 @@ public sealed class SidecarFactory : WebApplicationFactory<Program>
     }
 }
 
-[CollectionDefinition("sidecar")]
+/// <summary>
+/// 不与其他集合并行：xunit 先跑完可并行的集合（desktop），再逐个跑本集合，
+/// 因此桌面宿主的测试运行时进程中还没有 sidecar
+/// </summary>
+[CollectionDefinition("sidecar", DisableParallelization = true)]
 public sealed class SidecarCollection : ICollectionFixture<SidecarFactory>
+{
+}
+
+/// <summary>
+/// 桌面宿主：不建 sidecar（BrideRoService.Current 一经 sidecar 设置便留在进程中，GreetClass 会复用它而不自建主机）
+/// </summary>
+[CollectionDefinition("desktop")]
+public sealed class DesktopCollection
 {
 }
 

@@ -1,5 +1,3 @@
-using BrideRo.Net.AssetDeclaration;
-using BrideRo.Net.DcfBase;
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -89,7 +87,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         var subjects = await sidecar.InvokeAsync("AssetDeclarationExport", root.Path, new { action = "subjects", sqliteRelPath = "acc.sqlite" });
         var missing = await sidecar.InvokeAsync("AssetDeclarationExport", root.Path, new { action = "export", exportRelPath = "x.xlsm" });
 
-        Assert.Equal(DeclarationSheetMappings.DetailSheets.Count, (int)info["data"]!["detailSheetCount"]!);
+        Assert.Equal(84, (int)info["data"]!["detailSheetCount"]!);  // 模板中 3-1-1 至 6-8 的明细表
         Assert.Equal("3-1-1现金", (string)info["data"]!["sheets"]![0]!["sheetName"]!);
         Assert.Equal(new[] { "1001", "1002", "100201", "2202" }, subjects["data"]!["subjects"]!.Select(s => (string)s["ACC_CODE"]!));
         Assert.False((bool)missing["success"]!);
@@ -136,7 +134,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         var subjects = await sidecar.InvokeAsync("DcfBaseExport", root.Path, new { action = "subjects", sqliteRelPath = "acc.sqlite" });
         var missing = await sidecar.InvokeAsync("DcfBaseExport", root.Path, new { action = "subjects" });
 
-        Assert.Equal(DcfBaseLineMappings.Lines.Count, (int)info["data"]!["lineCount"]!);
+        Assert.Equal(98, (int)info["data"]!["lineCount"]!);  // 模板「1报表」A 列 R15 至 R122 的行次
         Assert.Equal("12", (string)subjects["data"]!["month"]!);
         Assert.Equal(5, (int)subjects["data"]!["count"]!);
         Assert.Equal("MISSING_PARAMETER", (string)missing["error"]!["code"]!);

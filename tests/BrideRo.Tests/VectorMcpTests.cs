@@ -91,8 +91,14 @@ public class VectorMcpTests(SidecarFactory sidecar)
         var stats = await VectorSearchAsync(root.Path, new { action = "stats" });
         Assert.Equal(3, (int)stats["totalChunks"]!);
 
+        // initialize 的回答列出缓存的工作区：清理本工作区后，另一工作区 initialize 的回答中不再有它
+        Assert.Contains(root.Path, init["cacheStatus"]!["cachedWorkspaces"]!.Values<string>());
         var cleared = await VectorSearchAsync(root.Path, new { action = "clearcache" });
         Assert.Equal("workspace", (string)cleared["clearedType"]!);
+        using var other = new TempRoot();
+        var cached = (await VectorSearchAsync(other.Path, new { action = "initialize" }))["cacheStatus"]!["cachedWorkspaces"]!.Values<string>();
+        Assert.DoesNotContain(root.Path, cached);
+        Assert.Contains(other.Path, cached);
     }
 
     [Fact]
