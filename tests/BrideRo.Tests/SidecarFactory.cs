@@ -17,7 +17,7 @@ public sealed class SidecarFactory : WebApplicationFactory<Program>
     /// <summary>
     /// 回环上一个随即关闭的端口：Spreadsheet Open 第 3 步的转发立即被拒绝，任何测试都不会把文件发到在线服务
     /// </summary>
-    private static readonly string ClosedRemoteOpenUrl = ClosedLoopbackUrl();
+    private static readonly string ClosedRemoteOpenUrl = $"http://127.0.0.1:{FreeLoopbackPort()}/open";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -25,13 +25,14 @@ public sealed class SidecarFactory : WebApplicationFactory<Program>
         builder.UseSetting("Spreadsheet:RemoteOpenUrl", ClosedRemoteOpenUrl);
     }
 
-    private static string ClosedLoopbackUrl()
+    /// <summary>回环上一个空闲端口（取得后即关闭）</summary>
+    public static int FreeLoopbackPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return $"http://127.0.0.1:{port}/open";
+        return port;
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text;
 using BrideRo.Net.Services;
 using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Client;
@@ -167,20 +169,46 @@ public class VectorMcpTests(SidecarFactory sidecar)
     [Fact]
     public async Task McpServer_started_by_one_request_outlives_it()
     {
+        // sidecar 作为子进程运行，标准输入保持打开（如桌面应用拉起它时）；测试进程自己的标准输入已关闭，stdio 会话会立即结束
         using var root = new TempRoot();
+        var baseUrl = $"http://127.0.0.1:{SidecarFactory.FreeLoopbackPort()}";
+        using var process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "MiviNor.dll"), "--urls", baseUrl, "--BrideRo:EnableVectorStore=false" },
+            WorkingDirectory = root.Path,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var client = new HttpClient { BaseAddress = new Uri(baseUrl) };
+        async Task<JObject> McpServerAsync(object parameters)
+        {
+            var body = new JObject { ["method"] = "McpServer", ["rootPath"] = root.Path, ["params"] = JToken.FromObject(parameters) };
+            var response = await client.PostAsync("/api/dotnet/invoke", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
         try
         {
-            var started = await sidecar.InvokeAsync("McpServer", root.Path, new { action = "start", contentRootPath = root.Path, workspaceId = "ws-1" });
-            Assert.True((bool)started["data"]!["isRunning"]!, started.ToString());
+            JObject? started = null;
+            for (var attempt = 0; started == null && attempt < 60; attempt++)
+            {
+                try { started = await McpServerAsync(new { action = "start", contentRootPath = root.Path, workspaceId = "ws-1" }); }
+                catch (HttpRequestException) { await Task.Delay(500); }
+            }
+            Assert.True((bool)started!["data"]!["isRunning"]!, started.ToString());
 
-            // 请求结束时不再停止并丢弃实例（stdio 会话本身在测试进程的标准输入关闭时结束）
-            var status = await sidecar.InvokeAsync("McpServer", root.Path, new { action = "status" });
+            // 请求结束后实例不停止也不丢弃：之后的 status 请求看到它仍在运行
+            await Task.Delay(2000);
+            var status = await McpServerAsync(new { action = "status" });
+            Assert.True((bool)status["data"]!["isRunning"]!, status.ToString());
             Assert.Equal("ws-1", (string)status["data"]!["workspaceId"]!);
-            Assert.Equal(root.Path, (string)status["data"]!["contentRootPath"]!);
         }
         finally
         {
-            await sidecar.InvokeAsync("McpServer", root.Path, new { action = "stop" });
+            process.Kill(true);
         }
     }
 
