@@ -1,5 +1,5 @@
 // 替身（stand-in）：本机 Ollama 服务器（不可获得的外部模型服务）。
-// 只提供代码调用的三个端点，在 127.0.0.1 的空闲端口上监听，到期（默认 10 分钟）或 Dispose 时自行停止：
+// 只提供代码调用的三个端点，在 127.0.0.1 上监听（端口 0 为空闲端口），到期（默认 10 分钟）或 Dispose 时自行停止：
 //   POST /api/embed            Ollama 原生嵌入（OllamaSharp、DocumentIndexEmbeddingClient 的回退）
 //   POST /v1/embeddings        OpenAI 兼容嵌入（DocumentIndexEmbeddingClient）
 //   POST /v1/chat/completions  OpenAI 兼容对话补全（DocumentSummaryService 的摘要）
@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Ollama.StandIn;
@@ -35,11 +36,11 @@ public sealed class OllamaStandInServer : IAsyncDisposable
     /// <summary>服务器根地址，如 http://127.0.0.1:41234</summary>
     public string BaseUrl { get; }
 
-    public static async Task<OllamaStandInServer> StartAsync(TimeSpan? lifetime = null)
+    public static async Task<OllamaStandInServer> StartAsync(TimeSpan? lifetime = null, int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
 
         app.MapPost("/api/embed", async context =>
@@ -97,6 +98,11 @@ public sealed class OllamaStandInServer : IAsyncDisposable
         await _app.DisposeAsync();
         _lifetime.Dispose();
     }
+
+    /// <summary>
+    /// 等到停止：到期，或主机的控制台生存期收到 Ctrl+C / SIGTERM
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     /// <summary>
     /// 确定性嵌入：英文/数字词与汉字一元、二元组经 FNV-1a 哈希落到 1024 维（带符号），再做 L2 归一化

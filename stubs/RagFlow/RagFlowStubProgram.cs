@@ -1,5 +1,5 @@
 // 替身（stand-in）：RagFlow 服务器的独立运行入口。
-// dotnet run --project stubs/RagFlow -- <apiKey> [port] [minutes]：在 127.0.0.1 上启动，打印地址（作为 ragFlowBaseUrl），到时自行停止。
+// dotnet run --project stubs/RagFlow -- <apiKey> [port] [minutes]：在 127.0.0.1 上启动，打印地址（作为 ragFlowBaseUrl），到时或收到 Ctrl+C / SIGTERM 时停止。
 namespace RagFlowStub;
 
 public static class RagFlowStubProgram
@@ -12,8 +12,6 @@ public static class RagFlowStubProgram
 
         await using var server = await RagFlowStubServer.StartAsync(apiKey, port, lifetime);
         Console.WriteLine(server.Url);
-        using var stop = new CancellationTokenSource(lifetime);
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
-        try { await Task.Delay(Timeout.Infinite, stop.Token); } catch (OperationCanceledException) { }
+        await server.WaitForShutdownAsync();
     }
 }

@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace RagFlowStub;
@@ -73,6 +74,11 @@ public sealed class RagFlowStubServer : IAsyncDisposable
         lifetime.Token.Register(() => _ = app.StopAsync());
         return server;
     }
+
+    /// <summary>
+    /// 等到停止：到期，或主机的控制台生存期收到 Ctrl+C / SIGTERM
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     private async Task<IResult> UploadAsync(string datasetId, HttpRequest request)
     {

@@ -42,6 +42,12 @@ public class DocumentIndexTests(SidecarFactory sidecar)
             Assert.Equal(1024, (int)i["vectorDim"]!);
         });
         Assert.True(File.Exists(root.File($".workdata/document-index/{((string)items["memo.docx"]["md5Hash"]!).ToLowerInvariant()}/index.md")));
+
+        // 改过内容后再索引：该路径只留一条（新摘要）
+        File.WriteAllText(root.File("notes.txt"), "存货监盘发现两项差异。差异已调整入账。");
+        await sidecar.InvokeAsync("DocumentIndex", root.Path, new { action = "index", filePath = "notes.txt", aiConfig });
+        var notes = (await sidecar.InvokeAsync("DocumentIndex", root.Path, new { action = "index-status", filePath = "notes.txt" }))["data"]!["items"]!;
+        Assert.Contains("差异已调整入账。", (string)Assert.Single(notes)["summaryText"]!);
     }
 
     [Fact]

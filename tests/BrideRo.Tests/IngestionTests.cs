@@ -68,6 +68,10 @@ public class IngestionTests(SidecarFactory sidecar)
                 && Count(db, "SELECT COUNT(*) FROM RagFlowChunks WHERE DocumentMd5Hash = @Md5 AND IsDeleted = 0", new { a.Md5 }) == 0), 40, "the removed file's task and chunks to be soft-deleted");
             Assert.Equal(3, Count(db, "SELECT COUNT(*) FROM RagFlowChunks WHERE DocumentMd5Hash = @Md5", new { a.Md5 }));
             Assert.Equal(0, Count(db, "SELECT COUNT(*) FROM DocumentTasks WHERE Md5Hash = @Md5 AND IsDeleted = 1", new { b.Md5 }));
+            // 其向量同时软删除，VectorSearch 检索不再返回；文件放回后任务、切片与向量一并恢复
+            await WaitUntilAsync(async () => !(await SearchMd5sAsync(root, a.Lines[0])).Contains(a.Md5), 10, "the removed file's vectors to leave the search");
+            WriteLines(root, "a.txt", 8);
+            await WaitUntilAsync(async () => (await SearchMd5sAsync(root, a.Lines[0])).FirstOrDefault() == a.Md5, 40, "the restored file's vectors to be found again");
 
             var stop = await MonitorAsync(root, new { action = "stop" });
             Assert.True((bool)stop["wasRagFlowRunning"]!);
@@ -129,6 +133,12 @@ public class IngestionTests(SidecarFactory sidecar)
         var result = await sidecar.InvokeAsync("HybridFileMonitor", root.Path, parameters);
         Assert.True((bool)result["success"]!, result.ToString());
         return result["data"]!;
+    }
+
+    private async Task<List<string>> SearchMd5sAsync(TempRoot root, string query)
+    {
+        var result = await sidecar.InvokeAsync("VectorSearch", root.Path, new { action = "search", query });
+        return result["data"]!["results"]!.Select(r => (string)r["document_md5_hash"]!).ToList();
     }
 
     private async Task<IEnumerable<JToken>> DrainTaskEventsAsync()

@@ -92,7 +92,9 @@ namespace BrideRo.Net.ApiMethods
                     try
                     {
                         var dbPath = WorkspaceDatabaseManager.GetDatabasePath(workRoot);
-                        _ragFlowService = new RagFlowService(ragFlowBaseUrl, ragFlowApiKey, dbPath, null, true);
+                        // 交给 VectorSearch 为该工作根缓存的向量存储，移除文件时一并软删除其向量
+                        _ragFlowService = new RagFlowService(ragFlowBaseUrl, ragFlowApiKey, dbPath, null, true,
+                            new VectorSearchApiMethod().GetVectorStoreServiceAsync(workRoot).GetAwaiter().GetResult());
                         _ragFlowPollingService = new RagFlowPollingService(dbPath, _ragFlowService, datasetId, null, pollIntervalSeconds);
                         ragFlowStatus = "enabled";
                         _logger.LogInformation("RagFlow polling service started with interval: {Interval}s", pollIntervalSeconds);

@@ -142,6 +142,11 @@ public class DocumentIndexApiMethod : ApiMethodBase
                     MdText = excluded.MdText, ImageCount = excluded.ImageCount, Embedding = excluded.Embedding,
                     VectorDim = excluded.VectorDim, IsDeleted = 0, DeletedAt = NULL, UpdatedAt = excluded.UpdatedAt
                 RETURNING Id", item);
+
+            // 同一路径只留本次的一条：内容改过后旧摘要（按旧 Md5Hash）标为已删除
+            await connection.ExecuteAsync(@"
+                UPDATE DocumentSummaries SET IsDeleted = 1, DeletedAt = @UpdatedAt, UpdatedAt = @UpdatedAt
+                WHERE RelativePath = @RelativePath AND Md5Hash <> @Md5Hash AND IsDeleted = 0", item);
         }
 
         _logger.LogInformation("DocumentIndex 已索引 {Path}（MD5: {Md5}，LLM 摘要: {UsedLlm}，向量维度: {Dim}）",

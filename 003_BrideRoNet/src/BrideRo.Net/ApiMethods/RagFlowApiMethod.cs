@@ -73,7 +73,9 @@ namespace BrideRo.Net.ApiMethods
                 if (_pollingServices.Remove(workroot, out var oldPolling)) oldPolling.Dispose();
                 if (_services.Remove(workroot, out var oldService)) oldService.Dispose();
 
-                var service = new RagFlowService(url, apiKey, dbPath, null, enablePolling: true);
+                // 交给 VectorSearch 为该工作根缓存的向量存储，移除文件时一并软删除其向量
+                var service = new RagFlowService(url, apiKey, dbPath, null, enablePolling: true,
+                    vectorStoreService: new VectorSearchApiMethod().GetVectorStoreServiceAsync(workroot).GetAwaiter().GetResult());
                 _services[workroot] = service;
                 _pollingServices[workroot] = new RagFlowPollingService(dbPath, service, datasetId);
 

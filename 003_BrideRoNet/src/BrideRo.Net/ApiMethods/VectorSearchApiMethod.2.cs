@@ -66,7 +66,7 @@ namespace BrideRo.Net.ApiMethods
         /// </summary>
         /// <param name="workroot">工作根路径</param>
         /// <returns>向量存储服务实例</returns>
-        private async Task<IRagFlowVectorStoreService> GetVectorStoreServiceAsync(string workroot)
+        internal async Task<IRagFlowVectorStoreService> GetVectorStoreServiceAsync(string workroot)
         {
             lock (_cacheLock)
             {
