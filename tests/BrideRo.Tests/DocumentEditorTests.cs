@@ -17,7 +17,7 @@ public class DocumentEditorTests(SidecarFactory sidecar)
 {
     private const string Sfdt = "{\"sections\":[{\"blocks\":[{\"inlines\":[{\"text\":\"第一段\"}]},{\"inlines\":[{\"text\":\"Second \"},{\"text\":\"paragraph\"}]}]}]}";
 
-    private static byte[] MakeDocx(params string[] paragraphs)
+    internal static byte[] MakeDocx(params string[] paragraphs)
     {
         using var stream = new MemoryStream();
         using (var document = WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))

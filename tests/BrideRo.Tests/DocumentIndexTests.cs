@@ -1,5 +1,3 @@
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -8,19 +6,13 @@ namespace BrideRo.Tests;
 [Collection("sidecar")]
 public class DocumentIndexTests(SidecarFactory sidecar)
 {
-    private static void WriteDocx(string path, params string[] paragraphs)
-    {
-        using var document = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
-        document.AddMainDocumentPart().Document = new Document(new Body(paragraphs.Select(p => new Paragraph(new Run(new Text(p))))));
-    }
-
     [Fact]
     public async Task Index_with_aiConfig_stores_a_summary_from_the_text_and_an_embedding()
     {
         var ollama = await OllamaStandIn.EnsureAsync();
         using var root = new TempRoot();
         File.WriteAllText(root.File("notes.txt"), "本期对固定资产实施了监盘程序。监盘未发现重大差异。");
-        WriteDocx(root.File("memo.docx"), "应收账款函证回函率为百分之九十。", "未回函部分已执行替代程序。");
+        File.WriteAllBytes(root.File("memo.docx"), DocumentEditorTests.MakeDocx("应收账款函证回函率为百分之九十。", "未回函部分已执行替代程序。"));
         var aiConfig = new { baseUrl = ollama.BaseUrl, modelName = "standin-chat", embeddingModel = new { modelName = "standin-embed" } };
 
         foreach (var file in new[] { "notes.txt", "memo.docx" })

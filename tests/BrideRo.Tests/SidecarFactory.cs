@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
@@ -41,6 +40,14 @@ public sealed class SidecarFactory : WebApplicationFactory<Program>
     public async Task<JObject> InvokeAsync(string method, string rootPath, object? parameters)
     {
         using var client = CreateClient();
+        return await InvokeAsync(client, method, rootPath, parameters);
+    }
+
+    /// <summary>
+    /// 同上，发往给定客户端所连的 sidecar（如子进程中的 sidecar）
+    /// </summary>
+    public static async Task<JObject> InvokeAsync(HttpClient client, string method, string rootPath, object? parameters)
+    {
         var body = new JObject { ["method"] = method, ["rootPath"] = rootPath, ["params"] = parameters == null ? null : JToken.FromObject(parameters) };
         var response = await client.PostAsync("/api/dotnet/invoke", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
         return JObject.Parse(await response.Content.ReadAsStringAsync());

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using ClosedXML.Excel;
-using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -177,14 +175,8 @@ public class SpreadsheetTests(SidecarFactory sidecar)
     [Fact]
     public async Task Open_route_falls_back_to_the_configured_hosted_url_and_reports_502_when_it_is_down()
     {
-        // 取一个随即关闭的回环端口，使第 3 步的转发立即被拒绝
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        using var factory = sidecar.WithWebHostBuilder(b => b.UseSetting("Spreadsheet:RemoteOpenUrl", $"http://127.0.0.1:{port}/open"));
-        using var client = factory.CreateClient();
+        // SidecarFactory 把 Spreadsheet:RemoteOpenUrl 设为随即关闭的回环端口，第 3 步的转发立即被拒绝
+        using var client = sidecar.CreateClient();
         using var form = new MultipartFormDataContent();
         var notASpreadsheet = new ByteArrayContent(Encoding.UTF8.GetBytes("not a spreadsheet"));
         notASpreadsheet.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using BrideRo.Net.Services;
 using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Client;
@@ -80,7 +79,6 @@ public class VectorMcpTests(SidecarFactory sidecar)
     [Fact]
     public async Task Initialize_embeds_chunks_and_search_returns_the_matching_chunk_first()
     {
-        await OllamaStandIn.EnsureAsync();
         using var root = new TempRoot();
         SeedChunks(root.Path);
 
@@ -106,7 +104,6 @@ public class VectorMcpTests(SidecarFactory sidecar)
     [Fact]
     public async Task Deleted_document_leaves_search_and_purge_drops_its_vectors()
     {
-        await OllamaStandIn.EnsureAsync();
         using var root = new TempRoot();
         SeedChunks(root.Path);
         await VectorSearchAsync(root.Path, new { action = "initialize" });
@@ -183,12 +180,7 @@ public class VectorMcpTests(SidecarFactory sidecar)
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         using var client = new HttpClient { BaseAddress = new Uri(baseUrl) };
-        async Task<JObject> McpServerAsync(object parameters)
-        {
-            var body = new JObject { ["method"] = "McpServer", ["rootPath"] = root.Path, ["params"] = JToken.FromObject(parameters) };
-            var response = await client.PostAsync("/api/dotnet/invoke", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
+        Task<JObject> McpServerAsync(object parameters) => SidecarFactory.InvokeAsync(client, "McpServer", root.Path, parameters);
 
         try
         {
