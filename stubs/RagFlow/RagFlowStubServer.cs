@@ -256,8 +256,6 @@ public sealed class RagFlowStubServer : IAsyncDisposable
                 ["parser_config"] = new Dictionary<string, object> { ["chunk_token_num"] = MaxChunkChars, ["delimiter"] = "\\n", ["html4excel"] = false, ["layout_recognize"] = "DeepDOC" },
                 ["progress"] = Run == "DONE" ? 1.0 : Run == "RUNNING" ? 0.5 : 0.0,
                 ["progress_msg"] = Run,
-                ["chunk_count"] = Run == "DONE" ? Chunks.Count : 0,
-                ["token_count"] = Run == "DONE" ? Chunks.Sum(c => c.Content.Length) : 0,
                 ["create_time"] = CreateTime
             };
         }

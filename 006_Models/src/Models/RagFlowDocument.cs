@@ -51,12 +51,6 @@ public class RagFlowDocument
 
     [JsonPropertyName("progress_msg")]
     public string? ProgressMsg { get; set; }
-
-    [JsonPropertyName("chunk_count")]
-    public int ChunkCount { get; set; }
-
-    [JsonPropertyName("token_count")]
-    public int TokenCount { get; set; }
 }
 
 /// <summary>

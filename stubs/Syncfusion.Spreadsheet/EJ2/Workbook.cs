@@ -1,6 +1,6 @@
 // 替身（stand-in）：代替 Syncfusion.EJ2.Spreadsheet.Workbook 的 Open / Save。
 // Open：xlsx/xls/csv → 表格组件的工作簿 JSON {"Workbook":{…}}；Save：该 JSON → xlsx 或 csv。
-// JSON 的内容见 README（issue 9）。读写交给 ClosedXML，.xls 由 NPOI 读入。并非厂商实现。
+// JSON 的内容见 README（电子表格）。读写交给 ClosedXML，.xls 由 NPOI 读入。并非厂商实现。
 using System;
 using System.IO;
 using System.Linq;

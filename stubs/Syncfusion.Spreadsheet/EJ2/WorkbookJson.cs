@@ -1,5 +1,5 @@
 // 替身（stand-in）内部代码：ClosedXML 工作簿 ↔ 表格组件工作簿 JSON（最朴素的形式）的互转，
-// 以及 CSV 输出。JSON 的字段见 README（issue 9）。并非厂商实现。
+// 以及 CSV 输出。JSON 的字段见 README（电子表格）。并非厂商实现。
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -15,7 +15,7 @@ namespace Syncfusion.XlsIO
     {
         IWorksheets Worksheets { get; }
         void SaveAs(Stream stream);
-        /// <summary>把 range 写成 JSON：{"表名":[{首行表头:值,…},…]}，见 README（issue 9）。</summary>
+        /// <summary>把 range 写成 JSON：{"表名":[{首行表头:值,…},…]}，见 README（电子表格）。</summary>
         void SaveAsJson(Stream stream, IRange range);
         void Close();
     }
