@@ -81,9 +81,6 @@ namespace BrideRo.Net.ApiMethods
 
                 _logger.LogInformation("Hybrid file monitoring started for {WorkRoot}", workRoot);
 
-                // 向量存储在后台异步预热，不阻塞监控启动
-                _ = Task.Run(() => WarmupVectorStoreAsync(workRoot));
-
                 // 启动RagFlow轮询服务
                 bool ragFlowRunning = !string.IsNullOrEmpty(ragFlowBaseUrl) && !string.IsNullOrEmpty(ragFlowApiKey);
                 string ragFlowStatus = "disabled";
@@ -105,6 +102,9 @@ namespace BrideRo.Net.ApiMethods
                         ragFlowStatus = $"failed: {ex.Message}";
                     }
                 }
+
+                // 向量存储在后台异步预热，不阻塞监控启动
+                _ = Task.Run(() => WarmupVectorStoreAsync(workRoot));
 
                 return Task.FromResult<object>(new
                 {

@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using BrideRo.Net.Models;
 using BrideRo.Net.Services;
 using BrideRo.Net.Services.DocumentIndex;
+using BrideRo.Net.Services.RagFlow;
 using BrideRo.Net.Utils;
 using Dapper;
 using Microsoft.Extensions.Logging;
@@ -97,7 +97,7 @@ public class DocumentIndexApiMethod : ApiMethodBase
             return FailResult("UNSUPPORTED_FILE", $"不支持索引的文件类型: {Path.GetExtension(relativePath)}");
         }
 
-        var md5 = Convert.ToHexString(MD5.HashData(await File.ReadAllBytesAsync(absolutePath)));
+        var md5 = await new RagFlowFileHelper().CalculateMd5HashAsync(absolutePath);
         var aiConfig = DocumentIndexAiConfig.TryParse(parameters);
         var aiStatus = aiConfig?.AiStatus ?? "not-configured";
 

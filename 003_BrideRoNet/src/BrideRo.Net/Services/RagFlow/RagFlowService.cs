@@ -885,9 +885,9 @@ namespace BrideRo.Net.Services.RagFlow
                         _logger.LogInformation($"已恢复相关 chunks: MD5={md5Hash}");
 
                         // 同时恢复向量存储中的 chunks（与 VectorSearch upsert 同一路径，从 RagFlowChunks 重新写入）
-                        if (_vectorStoreService != null)
+                        var workroot = GetWorkrootFromDatabasePath();
+                        if (_vectorStoreService != null && workroot != null)
                         {
-                            var workroot = Path.GetDirectoryName(Path.GetDirectoryName(_databasePath))!;
                             new ApiMethods.VectorSearchApiMethod().Execute(workroot, new { action = "upsert", documentMd5Hash = md5Hash });
                             _logger.LogInformation($"已恢复向量存储中的 chunks: MD5={md5Hash}");
                         }
