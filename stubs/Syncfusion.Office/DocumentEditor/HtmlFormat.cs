@@ -66,11 +66,11 @@ namespace Syncfusion.EJ2.DocumentEditor
 
         private static void Flush(SfdtSection section, StringBuilder buffer)
         {
-            var text = string.Join("\n", buffer.ToString().Split('\n').Select(line => line.Trim(' ')));
+            var text = string.Join("\n", buffer.ToString().Split('\n').Select(line => line.Trim(' '))).Trim('\n');
             buffer.Clear();
-            if (text.Trim('\n').Length > 0)
+            if (text.Length > 0)
             {
-                section.Paragraphs.Add(SfdtParagraph.Of(text.Trim('\n')));
+                section.Paragraphs.Add(SfdtParagraph.Of(text));
             }
         }
 

@@ -33,6 +33,11 @@ namespace Syncfusion.XlsIO
             LastColumn = lastColumn;
         }
 
+        internal ClosedXmlRange(IXLWorksheet sheet, IXLRange range)
+            : this(sheet, range.FirstRow().RowNumber(), range.FirstColumn().ColumnNumber(), range.LastRow().RowNumber(), range.LastColumn().ColumnNumber())
+        {
+        }
+
         internal IXLWorksheet Sheet { get; }
 
         public int Row { get; }
@@ -40,15 +45,7 @@ namespace Syncfusion.XlsIO
         public int LastRow { get; }
         public int LastColumn { get; }
 
-        public IRange this[string address]
-        {
-            get
-            {
-                var range = Sheet.Range(address);
-                return new ClosedXmlRange(Sheet, range.FirstRow().RowNumber(), range.FirstColumn().ColumnNumber(),
-                    range.LastRow().RowNumber(), range.LastColumn().ColumnNumber());
-            }
-        }
+        public IRange this[string address] => new ClosedXmlRange(Sheet, Sheet.Range(address));
 
         public IRange this[int row, int column] => new ClosedXmlRange(Sheet, row, column, row, column);
 
@@ -70,10 +67,7 @@ namespace Syncfusion.XlsIO
             get
             {
                 var merged = Row > 0 ? TopLeft.MergedRange() : null;
-                return merged == null
-                    ? null
-                    : new ClosedXmlRange(Sheet, merged.FirstRow().RowNumber(), merged.FirstColumn().ColumnNumber(),
-                        merged.LastRow().RowNumber(), merged.LastColumn().ColumnNumber());
+                return merged == null ? null : new ClosedXmlRange(Sheet, merged);
             }
         }
 

@@ -165,10 +165,7 @@ namespace Syncfusion.XlsIO
             get
             {
                 var used = _sheet.RangeUsed(XLCellsUsedOptions.Contents | XLCellsUsedOptions.MergedRanges);
-                return used == null
-                    ? new ClosedXmlRange(_sheet, 0, 0, 0, 0)
-                    : new ClosedXmlRange(_sheet, used.FirstRow().RowNumber(), used.FirstColumn().ColumnNumber(),
-                        used.LastRow().RowNumber(), used.LastColumn().ColumnNumber());
+                return used == null ? new ClosedXmlRange(_sheet, 0, 0, 0, 0) : new ClosedXmlRange(_sheet, used);
             }
         }
 
@@ -186,7 +183,7 @@ namespace Syncfusion.XlsIO
         }
 
         // ClosedXML 只读入图片这一类图形，故 Shapes 与 Pictures 都是该表的图片。
-        public IEnumerable<IShape> Shapes => _sheet.Pictures.Select(p => (IShape)new ClosedXmlPicture(p)).ToList();
+        public IEnumerable<IShape> Shapes => Pictures;
 
         public IEnumerable<IPictureShape> Pictures => _sheet.Pictures.Select(p => (IPictureShape)new ClosedXmlPicture(p)).ToList();
     }
