@@ -57,7 +57,7 @@ namespace RenreZa.Tallanex
             ExecuteNoQuery(sql1);
             for (int i = 0; i < name6.Count; i++)
             {
-                sql1 = "alter table " + name6[i] + " add hsid varchar(50) identity";
+                sql1 = "alter table " + name6[i] + " add hsid int identity";
                 ExecuteNoQuery(sql1);
             }
 
@@ -100,13 +100,13 @@ namespace RenreZa.Tallanex
 
                 for (int i = 0; i < name6.Count; i++)
                 {
-                    sql1 = "insert into temp_hsqc (fnumber,hsxmlxbh,hsxmbh,qc,qc_sl)  select d.fnumber,a.hsxmlxbh,a.hsxmbh,sum(c.fendbalancelocal) as qc,sum(c.fendqty) as qc_sl from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e,t_bd_period f where a.other3=b." + name7[i] + " and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid and e.fname_l2='" + hbzl + "' and f.fid=c.fperiodid and c.forgunitid='" + zth + "' and d.fcompanyid=c.forgunitid and f.fperiodyear=(" + stringf(integer(beginyear) - 1, "") + ") and f.fperiodnumber=12 and c.fbaltype='1' group by d.fnumber,a.hsxmlxbh,a.hsxmbh ";
+                    sql1 = "insert into temp_hsqcs (fnumber,hsxmlxbh,hsxmbh,qc,qc_sl)  select d.fnumber,a.hsxmlxbh,a.hsxmbh,sum(c.fendbalancelocal) as qc,sum(c.fendqty) as qc_sl from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e,t_bd_period f where a.other3=b." + name7[i] + " and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid and e.fname_l2='" + hbzl + "' and f.fid=c.fperiodid and c.forgunitid='" + zth + "' and d.fcompanyid=c.forgunitid and f.fperiodyear=(" + stringf(integer(beginyear) - 1, "") + ") and f.fperiodnumber=12 and c.fbaltype='1' group by d.fnumber,a.hsxmlxbh,a.hsxmbh ";
                     ExecuteNoQuery(sql1);
                     sql1 = "drop index t_bd_assistanthg. i_" + name7[i];
                     ExecuteNoQuery(sql1);
                 }
 
-            sql1 = "update c_hsxm_zz set ws_qcs=t.qc,ws_qcs_sl=t.qc_sl from  temp_hsqc t where  t.fnumber=c_hsxm_zz.kmbh and t.hsxmlxbh=c_hsxm_zz.hsxmlxbh and t.hsxmbh=c_hsxm_zz.hsxmbh";
+            sql1 = "update c_hsxm_zz set ws_qcs=t.qc,ws_qcs_sl=t.qc_sl from  temp_hsqcs t where  t.fnumber=c_hsxm_zz.kmbh and t.hsxmlxbh=c_hsxm_zz.hsxmlxbh and t.hsxmbh=c_hsxm_zz.hsxmbh";
             ExecuteNoQuery(sql1);
         }
         private void of_qqy_sql_hsxm(string beginyear, string beginmonth, string endmonth, string zth)
