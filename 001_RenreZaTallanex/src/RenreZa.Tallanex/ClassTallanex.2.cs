@@ -16,7 +16,7 @@ public partial class ClassTallanex
         }
 
         for (var j = 0; j < list.Count; j++) {
-            text = "alter table " + list[j] + " add hsid varchar(50) identity";
+            text = "alter table " + list[j] + " add hsid int identity";
             ExecuteNoQuery(text);
         }
 
@@ -58,8 +58,8 @@ public partial class ClassTallanex
         }
 
         for (var num3 = 0; num3 < list.Count; num3++) {
-            text = "insert into c_wb_hsxm_zz (dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,ws_qcs_f) select 1,1,d.fnumber,e.fname_l2,a.hsxmlxbh,a.hsxmbh,sum(c.fbeginbalancelocal),sum(c.fbeginbalancefor)from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e where a.other1='" +
-                   list2[num3] + "'   and a.other3=b." + list2[num3] + " and len(b." + list2[num3] + ")>0 and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid  and c.forgunitid='" + zth +
+            text = "insert into c_wb_hsxm_zz (dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,ws_qcs_f) select 1,1,d.fnumber,e.fname_l2,a.hsxmlxbh,a.hsxmbh,sum(c.fbeginbalancelocal),sum(c.fbeginbalancefor)from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e where a.other1 in (select fid from t_bd_asstacttype where frealtiondataobject='" +
+                   list[num3] + "' and fmappingfieldname='" + list2[num3] + "')   and a.other3=b." + list2[num3] + " and len(b." + list2[num3] + ")>0 and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid  and c.forgunitid='" + zth +
                    "' and d.fcompanyid=c.forgunitid and c.fperiodyear='" + beginyear + "' and e.fname_l2 not in ('(综合本位币)' ,'(综合报告币)' , '人民币') and c.fperiodnumber='" +
                    beginmonth + "' and c.fbaltype='1'  group by d.fnumber,a.hsxmlxbh,a.hsxmbh,e.fname_l2 ";
             ExecuteNoQuery(text);
@@ -140,7 +140,7 @@ public partial class ClassTallanex
         for (var k = 0; k < list.Count; k++) {
             text = "insert into t_hsmx (dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,jfdj,dffse,dffse_f,dfsl,dfdj,hsxmxh) select 1,1,a.cyear as kjyear ," +
                    "a.cmonth as kjmonth,inumber as pzbh,'' as pzzl,ientryid as bh,'' as hbzl,'' as hl,a.cdigest as sm,caccid as kmbh,'" + list2[k] + "',a." + list3[k] +
-                   ",a.ndr as jffse,a.ndrf as jffse_f,a.ndrs as jfsl,a.ndrs as jfdj,a.ncr as dffse, a.ncrf as dffse_f,a.nexchrate as dfsl,a.ncrs as dfdj,a.iavid  from gl_accvoucher a" +
+                   ",a.ndr as jffse,a.ndrf as jffse_f,a.ndrs as jfsl,0 as jfdj,a.ncr as dffse, a.ncrf as dffse_f,a.ncrs as dfsl,0 as dfdj,a.iavid  from gl_accvoucher a" +
                    " where a.cyear=" + beginyear + " and a.cmonth>=" + beginmonth + " and a.cmonth<=" + endmonth + "  and a." + list3[k] + " is not null";
             ExecuteNoQuery(text);
         }
@@ -325,7 +325,7 @@ public partial class ClassTallanex
                 "  from fi_voucher_b b,fi_voucher a,epub_accsubject c ,bd_currency_tenant d,fi_auxiliary e, " +
                 "bd_cust_doc  f  where b.voucherid=a.id and b.accsubject=c.id and b.currency=d.id  and " +
                 " b.auxiliary=e.id   and e." + list2[j] + "=f.id and f.custdocdefid='" + list3[j] +
-                "' and voucherstatus='04'  and b.period  between '" + beginyear + "'+'-'+'" + beginmonth +
+                "' and voucherstatus>='01' and  (" + sfsh + "=0 or voucherstatus='04')  and b.period  between '" + beginyear + "'+'-'+'" + beginmonth +
                 "' and '" + beginyear + "'+'-'+'" + endmonth + "' ";
             ExecuteNoQuery(text);
         }
