@@ -229,7 +229,7 @@ AND prd.accPeriod <= " + endmonth + @"";
             }
             else if (is_fnsoft == "lctrcwglrjps")
             {
-                string maxsql = @"select distinct zwpzk_kjnd-1 as maxyear from zwpzk";
+                string maxsql = @"select min(zwpzk_kjnd)-1 as maxyear from zwpzk";
                 string maxnf = GetTable(maxsql).Rows[0]["maxyear"].ToString();
                 if (string.CompareOrdinal(maxnf, is_yearstr) < 0 && maxnf.Length > 1)
                 {
