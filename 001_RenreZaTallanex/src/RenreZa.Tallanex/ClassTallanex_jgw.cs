@@ -89,7 +89,7 @@ namespace RenreZa.Tallanex
             string pz_select = "";
             if (this.is_softtype == "甲骨文 EBS R12")
             {
-                sql = "select application_column_name,segment_num from fnd_id_flex_segments where id_flex_code='GL#' and id_flex_num in(select chart_of_accounts_id from gl_ledgers where ledger_id='" + zth + "' order by application_column_name)";
+                sql = "select application_column_name,segment_num from fnd_id_flex_segments where id_flex_code='GL#' and id_flex_num in(select chart_of_accounts_id from gl_ledgers where ledger_id='" + zth + "') order by application_column_name";
                 DataTable t1 = this.GetTable(sql);
                 for (int i=0;i< t1.Rows.Count;i++)
                 {   
@@ -288,7 +288,7 @@ namespace RenreZa.Tallanex
                           "select 1,1,b." + this.kmd + " ,'" + ls_f[i] + "',b." + ls_colum[i] + ",'',sum(begin_balance_dr-begin_balance_cr),0 " +
                           "from gl_balances gb,gl_code_combinations b,gl_ledgers c where gb.code_combination_id=b.code_combination_id and b.chart_of_accounts_id=c.chart_of_accounts_id " +
                           "and b.detail_posting_allowed_flag='Y' and" +
-                          "  gb.currency_code=c.currency_code and gb.period_num= '" + beginmonth + "' and b." + ls_colum[i] + ">'0' group by b." + this.kmd + ",b." + ls_colum[i];
+                          "  gb.currency_code=c.currency_code and gb.ledger_id=c.ledger_id and c.ledger_id='" + zth + "' and period_year='" + beginyear + "' and gb.period_num= '" + beginmonth + "' and b." + ls_colum[i] + ">'0' group by b." + this.kmd + ",b." + ls_colum[i];
                     ExecuteNoQuery(sql);
 
                     sql = "insert into temp_hsxmzz(kmbh,hsxmlxbh,hsxmbh,jdfx)" +
@@ -309,6 +309,7 @@ namespace RenreZa.Tallanex
                    "c." + this.kmd + ",'" + ls_f[j] + "',c." + ls_colum[j] + ",case when abs(jl.accounted_dr)>100000000000000 then 0 else jl.accounted_dr end,0,0,case when abs(jl.accounted_cr)>100000000000000 then 0 else jl.accounted_cr end,0,0,jh.je_header_id||jl.je_line_num||jl.code_combination_id,'1'  " +
                    "from gl_je_headers jh,gl_je_lines jl,GL_CODE_COMBINATIONS c where jh.je_header_id=jl.je_header_id and jl.code_combination_id=c.code_combination_id " +
                    " and jh.actual_flag='A' and jh.status='P' " +
+                   " and jh.ledger_id='" + zth + "' and year(jl.effective_date)='" + beginyear + "' and month(jl.effective_date)>=" + beginmonth + " and month(jl.effective_date)<=" + endmonth +
                    " and balancing_segment_value IS NULL and (c." + ls_colum[j] + ">'0')";
 
              this.ExecuteNoQuery(sql);
@@ -373,7 +374,7 @@ namespace RenreZa.Tallanex
             sql = "select FLEX_VALUE_SET_NAME from FND_FLEX_VALUE_SETS where flex_value_set_id=" + kmj_flag_id;
             this.kmj_flag = this.Fetch(sql);
 
-            sql = "SELECT distinct application_column_name,form_left_prompt FROM FND_ID_FLEX_SEGMENTS_TL where id_flex_code='GL#' and language='ZHS' and  application_column_name not in ('" + this.kmd + "','SEGMENT1')";
+            sql = "SELECT B.APPLICATION_COLUMN_NAME,T.form_left_prompt from FND_ID_FLEX_SEGMENTS_TL T, FND_ID_FLEX_SEGMENTS B where B.APPLICATION_ID = T.APPLICATION_ID  and B.ID_FLEX_CODE = T.ID_FLEX_CODE and B.ID_FLEX_NUM = T.ID_FLEX_NUM  and B.APPLICATION_COLUMN_NAME = T.APPLICATION_COLUMN_NAME  and T.LANGUAGE = 'ZHS' and b.ID_FLEX_NUM in(select chart_of_accounts_id  from gl_ledgers where ledger_id='" + zth + "' ) and (b.ID_FLEX_CODE='GL#')  and (B.APPLICATION_ID='" + kmd_f + "') AND B.APPLICATION_COLUMN_NAME  not in ('" + this.kmd + "','SEGMENT1')";
             List<string> ls_colum = new List<string>();
 
  
