@@ -89,8 +89,8 @@ public sealed class SqlAnywhereReader : IDisposable
 
         string[] tryQueries =
           [
-                    "SELECT table_name FROM systable WHERE table_type = 'BASE' AND creator <> " +
-                    "SYS ORDER BY table_name",
+                    "SELECT table_name FROM systable WHERE table_type = 'BASE' AND USER_NAME(creator) <> " +
+                    "'SYS' ORDER BY table_name",
                     "SELECT table_name FROM systable WHERE table_type = 'BASE' ORDER BY table_name",
                     "SELECT name FROM sysobjects WHERE type = 'U' ORDER BY name",
           ];
@@ -301,7 +301,8 @@ public sealed class SqlAnywhereReader : IDisposable
 
                     values[c] = ((DBType)value.type) switch
                     {
-                        DBType.String or DBType.Char =>ReadString(value.buffer, effective),
+                        DBType.String =>ReadString(value.buffer, effective),
+                        DBType.Binary => ReadBytes(value.buffer, effective),
                         DBType.Double => ReadDouble(value.buffer),
                         DBType.Int64 => Marshal.ReadInt64(value.buffer),
                         DBType.UInt64=> Marshal.ReadInt64(value.buffer),
@@ -335,6 +336,14 @@ public sealed class SqlAnywhereReader : IDisposable
             }
         }
 
+        private static byte[] ReadBytes(nint buffer, int len)
+        {
+            if (len <= 0 || buffer == 0) return [];
+            var raw = new byte[len];
+            Marshal.Copy(buffer, raw, 0, len);
+            return raw;
+        }
+
         private static double ReadDouble(nint buffer)
         {
             long raw = Marshal.ReadInt64(buffer);
@@ -354,7 +363,7 @@ public sealed class SqlAnywhereReader : IDisposable
 
         private enum DBType
         {
-            Char = 1,
+            Binary = 1,
             String = 2,
             Double = 3,
             Int64 = 4,
