@@ -38,7 +38,7 @@ namespace RenreZa.Tallanex
                        + ",convert(integer,a.poper) as kjmonth,isnull(a.BUDAT,a.BlDAT) as jzsj,c.belnr as pzbh,a.blart as pzzl,a.docln as bh,a.sgtxt as sm,a.rwcur As hbzl,b.SAKAN as kmbh,"
                        + "(Case a.drcrk When 'S' Then a.hsl Else 0 End) As jffse,(Case a.drcrk When 'S' Then a.tsl Else 0 End) As jffse_f ,(Case a.drcrk When 'H' Then -1*a.hsl Else 0 End) As dffse "
                        + ",(Case a.drcrk When 'H' Then -1*a.tsl Else 0 End) As dffse_f  from bkpf c,ACDOCA" + lstr[i]
-                       + " a,SKA1 b ,t001 d WHERE  d.KTOPL='" + ls_ktopl + "' and  a.belnr= c.belnr1  and b.KTOPL=d.KTOPL and a.RACCT=b.SAKNR  ";
+                       + " a,SKA1 b WHERE  b.KTOPL='" + ls_ktopl + "' and  a.belnr= c.belnr1  and a.RACCT=b.SAKNR  ";
                 ExecuteNoQuery(ls_sql);
             }
 
@@ -144,7 +144,7 @@ namespace RenreZa.Tallanex
                        + ",case when a.poper>'012' then 12 else convert(integer,a.poper) end as kjmonth,isnull(a.BUDAT,a.BlDAT) as jzsj,c.belnr as pzbh,a.blart as pzzl,a.docln as bh,"
                        + "c.bktxt+'_'+a.sgtxt as sm,a.rwcur As hbzl,b.SAKAN as kmbh,(Case a.drcrk When 'S' Then a.hsl Else 0 End) As jffse,(Case a.drcrk When 'S' Then a.tsl Else 0 End) As jffse_f "
                        + ",(Case a.drcrk When 'H' Then -1*a.hsl Else 0 End) As dffse ,(Case a.drcrk When 'H' Then -1*a.tsl Else 0 End) As dffse_f  from bkpf" + lstrmonth[i] + " c,ACDOCA0" + lstrmonth[i]
-                       + " a,SKA1 b ,t001 d WHERE  d.KTOPL='" + ls_ktopl + "' and  a.belnr= c.belnr  and b.KTOPL=d.KTOPL and a.RACCT=b.SAKNR  ";
+                       + " a,SKA1 b WHERE  b.KTOPL='" + ls_ktopl + "' and  a.belnr= c.belnr  and a.RACCT=b.SAKNR  ";
                 ExecuteNoQuery(ls_sql);
             }
 
@@ -237,9 +237,9 @@ namespace RenreZa.Tallanex
             {
                 hs_length = 7 * (i - 1) + i;
                 ls_sql = "insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jfsl,jfdj,jffse_f,dffse,dfsl,dfdj,dffse_f)"
-                       + "select 1,1,a.xyear,a.xmonth,a.pzno,c.tpname,b.xh,b.hl,b.hl,b.brief,b.kmcode,LEFT(substring(b.hscode," + stringf(hs_length, "")
+                       + "select 1,1,a.xyear,a.xmonth,a.pzno,c.tpname,b.xh,(select d.bbname from zz_kmzd k,zz_bb d where k.kmcode=b.kmcode and k.fcdw=d.bbcode),b.hl,b.brief,b.kmcode,LEFT(substring(b.hscode," + stringf(hs_length, "")
                        + ",7),3),RIGHT(substring(b.hscode," + stringf(hs_length, "")
-                       + ",7),3),b.jje,b.sl,b.price,b.wje,b.dje,b.sl,b.price,b.wje from zz_pzmaster a,zz_pzdetail b,zz_pztype c where a.pid=b.pid and a.pztp=c.tpcode and a.xyear=" + beginyear
+                       + ",7),3),b.jje,case when b.jje<>0 then b.sl else 0 end,case when b.jje<>0 then b.price else 0 end,case when b.jje<>0 then b.wje else 0 end,b.dje,case when b.dje<>0 then b.sl else 0 end,case when b.dje<>0 then b.price else 0 end,case when b.dje<>0 then b.wje else 0 end from zz_pzmaster a,zz_pzdetail b,zz_pztype c where a.pid=b.pid and a.pztp=c.tpcode and a.xyear=" + beginyear
                        + " and a.xmonth>=" + beginmonth + " and a.xmonth<=" + endmonth
                        + " and substring(b.hscode," + stringf(hs_length, "") + ",7)<>'' ";
                 ExecuteNoQuery(ls_sql);
@@ -299,7 +299,7 @@ namespace RenreZa.Tallanex
 
             for (int i = 0; i < lstrTable.Count; i++)
             {
-                ls_sql = "alter table " + lstrTable[i] + " add hsid varchar(50) identity";
+                ls_sql = "alter table " + lstrTable[i] + " add hsid int identity";
                 ExecuteNoQuery(ls_sql);
             }
 
@@ -359,7 +359,7 @@ namespace RenreZa.Tallanex
                 ls_sql = "insert into c_wb_hsxm_zz (dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,ws_qcs_f) "
                        + "select 1,1,d.fnumber,e.fname_l2,a.hsxmlxbh,a.hsxmbh,sum(c.fbeginbalancelocal),sum(c.fbeginbalancefor)"
                        + "from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e "
-                       + "where a.other1='" + lstrNumber[i] + "'   and a.other3=b." + lstrNumber[i]
+                       + "where a.other1 in (select fid from t_bd_asstacttype where frealtiondataobject='" + lstrTable[i] + "' and fmappingfieldname='" + lstrNumber[i] + "')   and a.other3=b." + lstrNumber[i]
                        + " and len(b." + lstrNumber[i] + ")>0 and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid "
                        + " and c.forgunitid='" + zth + "' and d.fcompanyid=c.forgunitid and c.fperiodyear='" + beginyear + "' and e.fname_l2 not in ('(综合本位币)' ,'(综合报告币)' , '人民币') "
                        + "and d.faccounttableid='" + ls_fid + "'  and c.fperiodnumber='" + beginmonth + "' and c.fbaltype='1'  "
