@@ -34,7 +34,7 @@ public partial class ClassTallanex
             ExecuteNoQuery(sqlstringf);
             sqlstringf = "insert into c_hsxm_zdb(dwid,ndid,hsxmlxbh,hsxmbh,hsxmmc)"
                 + "select distinct 1,1,lower(ele_code),chr_code,chr_name from MA_ELE_UD_DATA ";
-            ExecuteNoQuery(sqlstringf);
+            if (i == 0) ExecuteNoQuery(sqlstringf);
             sqlstringf = " insert into c_hsxm_zdb(dwid,ndid,hsxmlxbh,hsxmbh,hsxmmc)"
                 + "select distinct 1,1,lower('" + list2[i] + "'),chr_code,chr_name from " + list[i]
                 + " where  '" + list[i] + "'<>'MA_ELE_UD_DATA' and set_year='" + beginyear + "' and  AGENCY_CODE='" + zth + "' and acct_code<>'" + zbh + "' ";
@@ -105,7 +105,7 @@ public partial class ClassTallanex
             sqlstringf = "insert into c_hsxm_zz (dwid,ndid,kmbh,hsxmlxbh,hsxmbh,jdfx,ws_qcs,ws_qcs_sl) "
                        + "select 1,1,ccode,'" + list[i] + "'," + list[i] + ",'借',sum(mb),sum(nb_s) from GL_AccMultiAss where "
                        + " (" + list[i] + "<>''"
-                       + "or " + list[i] + " is not null) and iyear=" + beginyear + " and iperiod="
+                       + "and " + list[i] + " is not null) and iyear=" + beginyear + " and iperiod="
                        + beginmonth + " group by ccode," + list[i];
             ExecuteNoQuery(sqlstringf);
         }
@@ -147,7 +147,7 @@ public partial class ClassTallanex
                 + "i_id  "
                 + " FROM gl_accvouch a WHERE iyear=" + beginyear + " and "
                 + "(" + list[i] + "<>''"
-                + "or " + list[i] + " is not null) "
+                + "and " + list[i] + " is not null) "
                 + " and iperiod between 1 and 12" + " and year(dbill_date)>=" + beginyear + " " + " and month(dbill_date)>=" + beginmonth + " "
                 + "and month(dbill_date)<=" + endmonth + " "
                 + "and isnull(iflag,0)<>1 and isnull(ino_id,0) >0";
