@@ -82,14 +82,14 @@ namespace RenreZa.Tallanex
 									",jldw,hsxmxh"+
 									") "+
 								"select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,b.记账凭证类型名称,a.记账凭证行号, "+
-								"c.币种名称,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项"+hsxmbh[i]+"编号, "+
+								"c.币种名称,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项"+hsxmlbh[i]+"编号, "+
 								"a.借方本币金额,a.借方原币金额,a.借方数量, "+
 								"a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id "+ 
 								"from 记账凭证 a,记账凭证类型 b ,币种 c,自定义档案项 d "+ 
 								"where  a.科目编号='"+kmbh[i] +"' and a.记账凭证类型编号=b.记账凭证类型编号  "+ 
 								"and c.币种编码=a.币种编码  "+ 
 								"and d.档案名称='"+hsxm[i]+"' "+
-							 	"and len(rtrim(a.辅助项"+hsxmbh[i]+"编号))>0 and a.辅助项"+hsxmbh[i] +"编号 is not null  "+ 
+							 	"and len(rtrim(a.辅助项"+hsxmlbh[i]+"编号))>0 and a.辅助项"+hsxmlbh[i] +"编号 is not null  "+ 
 								"and a.会计年度="+beginyear+" and a.会计期间号 between "+beginmonth+" and "+endmonth+" "+
 								"and ("+sfsh+"=0 or len(a.审核人)>0) " ;
 								ExecuteNoQuery( ls_sql)
@@ -100,14 +100,14 @@ namespace RenreZa.Tallanex
 									",jldw,hsxmxh"+
 									") "+
 								"select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,isnull(b.记账凭证类型名称,a.记账凭证类型编号),a.记账凭证行号, "+
-								" a.币种编码,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项"+hsxmbh[i]+"编号, "+
+								" a.币种编码,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项"+hsxmlbh[i]+"编号, "+
 								"a.借方本币金额,a.借方原币金额,a.借方数量, "+
 								"a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id "+ 
 								"from 记账凭证 a left join 记账凭证类型 b " + 
 								" on a.记账凭证类型编号=b.记账凭证类型编号 ,自定义档案项 d "+ 
-								"where  a.科目编号='"+kmbh[i] +"'  "+ 
+								"where  a.科目编号='"+kmbh[i] +"' and (b.记账凭证类型编号 is null or not exists(select 1 from 币种 c where c.币种编码=a.币种编码)) "+ 
 								"and d.档案名称='"+hsxm[i]+"' "+
-								"and len(rtrim(a.辅助项"+hsxmbh[i]+"编号))>0 and a.辅助项"+hsxmbh[i] +"编号 is not null  "+ 
+								"and len(rtrim(a.辅助项"+hsxmlbh[i]+"编号))>0 and a.辅助项"+hsxmlbh[i] +"编号 is not null  "+ 
 								"and a.会计年度="+beginyear+" and a.会计期间号 between "+beginmonth+" and "+endmonth+" "+
 								"and ("+sfsh+"=0 or len(a.审核人)>0) " ;
 								ExecuteNoQuery( ls_sql)
@@ -186,7 +186,7 @@ namespace RenreZa.Tallanex
                 ")" +
                 " from 科目余额及发生额 a ,会计科目 b where " +
                 " a.科目编号='" + kmbh[i] + "' and a.科目编号=b.科目编号" +
-                " and 会计期间号=" + beginmonth +
+                " and a.会计年度=" + beginyear + " and 会计期间号=" + beginmonth +
                 " and len(rtrim(a.辅助项" + hsxmlbh[i] + "编号))>0 and a.辅助项" + hsxmlbh[i] + "编号 is not null " +
                 " group by a.科目编号,a.辅助项" + hsxmlbh[i] + "编号,b.余额方向";
                 ExecuteNoQuery(ls_sql);
@@ -282,7 +282,7 @@ namespace RenreZa.Tallanex
                 ")" +
                 " from 科目余额及发生额 a ,会计科目 b where " +
                 " a.科目编号='" + kmbh[i] + "' and a.科目编号=b.科目编号" +
-                " and 会计期间号=" + beginmonth +
+                " and a.会计年度=" + beginyear + " and 会计期间号=" + beginmonth +
                 " and len(rtrim(a.辅助项" + hsxmlbh[i] + "编号))>0 and a.辅助项" + hsxmlbh[i] + "编号 is not null " +
                 " group by a.科目编号,a.辅助项" + hsxmlbh[i] + "编号,b.余额方向";
                 ExecuteNoQuery(ls_sql);
