@@ -70,7 +70,7 @@ namespace RenreZa.Tallanex
 
                 lstr_sql = "update CBO_Account set segment1=segment" + kmd + ",segment" + kmd + "=segment1,modifiedby='TALLANEX' where modifiedby<>'TALLANEX' AND  " + kmd + "<>''";
                 ExecuteNoQuery(lstr_sql);
-                lstr_sql = "SELECT distinct AccessKey_IsSumLowLevel,'tallanex'  into temp_AccessKey_IsSumLowLevel  FROM gl_generalledger";
+                lstr_sql = "SELECT distinct AccessKey_IsSumLowLevel,'tallanex' as tallanex  into temp_AccessKey_IsSumLowLevel  FROM gl_generalledger";
                 ExecuteNoQuery(lstr_sql);
                 lstr_sql = "update gl_generalledger a set a.AccessKey_IsSumLowLevel=0 from temp_AccessKey_IsSumLowLevel  c where a.AccessKey_IsSumLowLevel=(select min(AccessKey_IsSumLowLevel) from temp_AccessKey_IsSumLowLevel)";
                 ExecuteNoQuery(lstr_sql);
@@ -197,7 +197,7 @@ namespace RenreZa.Tallanex
                     lstr_where = lstr_where + " AND a.segment" + lstrsxm[k] + "='0' ";
                 }
 
-                lstr_sql = "SELECT distinct AccessKey_IsSumLowLevel,'tallanex'  into temp_AccessKey_IsSumLowLevel  FROM gl_generalledger";
+                lstr_sql = "SELECT distinct AccessKey_IsSumLowLevel,'tallanex' as tallanex  into temp_AccessKey_IsSumLowLevel  FROM gl_generalledger";
                 ExecuteNoQuery(lstr_sql);
                 lstr_sql = "update gl_generalledger a set a.AccessKey_IsSumLowLevel=0 from temp_AccessKey_IsSumLowLevel  c where a.AccessKey_IsSumLowLevel=(select min(AccessKey_IsSumLowLevel) from temp_AccessKey_IsSumLowLevel)";
                 ExecuteNoQuery(lstr_sql);
@@ -238,6 +238,7 @@ namespace RenreZa.Tallanex
                    + " qcs_sl," + kmd + " as kmbh,d.NaturalAccount  from "
                    + "CBO_Account a, GL_GeneralLedger c ,CBO_NaturalAccountSOBProperty d, Base_SOBAccountingPeriod e "
                    + "where  a.SOBNaturalAccount = d.id and   c.AccessKey_Account = a.ID and c.AccessKey_PostPeriod = e.ID "
+                   + " and c.AccessKey_SOB = " + zbh + " AND c.AccessKey_Organization =" + zth + " "
                    + " and e.displayname='" + lstr_koujsj + "'" + " " + " and (c.AccessKey_IsSumLowLevel = 0) "
                    + "group by " + kmd + ",d.NaturalAccount) S  where s.kmbh = c_cwkmk.kmbh";
                 ExecuteNoQuery(lstr_sql);
@@ -288,6 +289,7 @@ namespace RenreZa.Tallanex
                         + "SELECT 1,1," + kmd
                         + " as kmbh,'" + lstrsxm[k] + "' as hsxmlxbh,segment" + stringf(lstrsxm[k]) + " as hsxmbh,SUM(c.BalanceValue_BeginBalanceDrBEQ-c.BalanceValue_BeginBalanceCrBEQ) AS ws_qcs,SUM(c.BalanceValue_BeginBalanceamountDr-c.BalanceValue_BeginBalanceamountCr) ws_qcs_sl "
                         + " FROM CBO_Account a,GL_GeneralLedger c,Base_SOBAccountingPeriod e where a.ID = c.AccessKey_Account and c.AccessKey_PostPeriod = e.ID "
+                        + " and c.AccessKey_SOB = " + zbh + " AND c.AccessKey_Organization =" + zth + " "
                         + "and e.displayname='" + lstr_koujsj + "' AND a.IsLeaf > 0 "
                         + "  and (c.AccessKey_IsSumLowLevel = 0 ) and segment" + stringf(lstrsxm[k]) + ">'0' GROUP BY " + kmd + ",segment" + stringf(lstrsxm[k]) + "";
                     ExecuteNoQuery(lstr_sql);
@@ -296,6 +298,7 @@ namespace RenreZa.Tallanex
                            + " as kmbh,f.symbol as hbzl,'" + lstrsxm[k] + "' as hsxmlxbh,segment" + stringf(lstrsxm[k]) + " as hsxmbh,SUM(c.BalanceValue_BeginBalanceDrBEQ-c.BalanceValue_BeginBalanceCrBEQ) AS ws_qcs,SUM(c.BalanceValue_BeginBalanceamountDr-c.BalanceValue_BeginBalanceamountCr) ws_qcs_sl "
                            + " FROM CBO_Account a,GL_GeneralLedger c,Base_SOBAccountingPeriod e,Base_Currency f "
                            + "where a.ID = c.AccessKey_Account and c.AccessKey_PostPeriod = e.ID "
+                           + " and c.AccessKey_SOB = " + zbh + " AND c.AccessKey_Organization =" + zth + " "
                            + " and e.displayname='" + lstr_koujsj + "' AND a.IsLeaf > 0 "
                            + "  and f.id = c.AccessKey_Currency and (c.AccessKey_IsSumLowLevel = 0 ) and a.segment" + stringf(lstrsxm[k]) + ">'0' GROUP BY " + kmd + ",f.symbol,segment" + stringf(lstrsxm[k]) + "";
                     ExecuteNoQuery(lstr_sql);
