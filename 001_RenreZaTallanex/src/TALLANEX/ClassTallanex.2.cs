@@ -270,7 +270,7 @@ private void of_jqva6_hsxm (string beginyear, string beginmonth, string endmonth
 			"select 1,1,ty.stdname as pzzl,a.vchrnum as pzbh,b.itemorder as bh,a.acctyear as kjyear,a.acctperiod as kjmonth,left(b.digest,100) as sm," + 
 			"km.stdcode as kmbh,'" + col1[i] + "',e.stdcode as hsxmbh,cur.stdname as hbzl,b.exchrate as hl,0,0,b.debit as jffse,0,0,0,b.credit as dffse,0 " +
 			" from gl_voucher a,gl_voucheritem b,md_accountsubject km,md_currency cur," + col[i] + " e,gl_assistcomb comb,md_vchrtype ty "
-		    + "where a.vchrtypeid =ty.recid and b.subjectid = km.recid and a.RECID1=b.vchrid and b.currencyid=cur.recid and b.asscombid=comb.recid "
+		    + "where a.vchrtypeid =ty.recid and b.subjectid = km.recid and a.RECID=b.vchrid and b.currencyid=cur.recid and b.asscombid=comb.recid "
 			+ "and comb." + col1[i] + " is not null and comb." + col1[i] + " =e.recid  and len(b.asscombid)>0 and len( comb." + col1[i] + ")>0 "
 		    + " and acctperiod>=" + beginmonth + "  and acctperiod<=" + endmonth + " and a.vchrnum>0";
 		}else if (is_softtype =="久其费控及财务共享服务系统V3.0"){
