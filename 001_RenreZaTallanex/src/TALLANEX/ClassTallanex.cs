@@ -26,6 +26,7 @@ public partial class ClassTallanex
         }
 
         const string existsClause = "if exists(select kmbh from bz_c_cwkmk where f_locate(fzhsxm,'/',1)>0) ";
+        const string notExistsClause = "if not exists(select kmbh from bz_c_cwkmk where f_locate(fzhsxm,'/',1)>0) ";
 
         // Item segment that lies between two '/' separators
         string MiddleSegment(string field, string index)
@@ -65,18 +66,18 @@ public partial class ClassTallanex
             string index = stringf(i, "00");
             sql = existsClause + BalanceSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index));
             ExecuteNoQuery(sql);
-            sql = BalanceSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index));
+            sql = notExistsClause + BalanceSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index));
             ExecuteNoQuery(sql);
         }
 
         sql = existsClause + BalanceSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex));
         ExecuteNoQuery(sql);
-        sql = BalanceSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex));
+        sql = notExistsClause + BalanceSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex));
         ExecuteNoQuery(sql);
 
         sql = existsClause + BalanceSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"));
         ExecuteNoQuery(sql);
-        sql = BalanceSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"));
+        sql = notExistsClause + BalanceSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"));
         ExecuteNoQuery(sql);
 
         // Voucher details of the segmented items
@@ -85,18 +86,18 @@ public partial class ClassTallanex
             string index = stringf(i, "00");
             sql = existsClause + DetailSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index), true);
             ExecuteNoQuery(sql);
-            sql = DetailSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index), false);
+            sql = notExistsClause + DetailSql(MiddleSegment("fzhsz", index), MiddleSegment("fzhsxm", index), false);
             ExecuteNoQuery(sql);
         }
 
         sql = existsClause + DetailSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex), true);
         ExecuteNoQuery(sql);
-        sql = DetailSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex), false);
+        sql = notExistsClause + DetailSql(LastSegment("fzhsz", lastIndex), LastSegment("fzhsxm", lastIndex), false);
         ExecuteNoQuery(sql);
 
         sql = existsClause + DetailSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"), true);
         ExecuteNoQuery(sql);
-        sql = DetailSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"), false);
+        sql = notExistsClause + DetailSql(SingleSegment("fzhsz"), SingleSegment("fzhsxm"), false);
         ExecuteNoQuery(sql);
     }
 }
