@@ -62,7 +62,7 @@ namespace RenreZa.Tallanex
 		for (int i=0;i<month.Count;i++)
 		{
 	        sqlstr="insert into c_cwpz (dwid,ndid,kjyear,kjmonth,jzsj,pzbh,pzzl,bh,sm,hbzl,kmbh,jffse,jffse_f,dffse,dffse_f) "; 
-	        sqlstr=sqlstr+" select 1,1,"+beginyear+",case when '"+month[i]+"'>'12' then 12 else '"+month[i]+"' end as kjmonth,a.BUDAT as jzsj,c.belnr as pzbh,c.blart as pzzl,a.docln as bh,c.bktxt as sm,a.rtcur As hbzl,b.SAKAN as kmbh,";
+	        sqlstr=sqlstr+" select distinct 1,1,"+beginyear+",case when '"+month[i]+"'>'12' then 12 else '"+month[i]+"' end as kjmonth,a.BUDAT as jzsj,c.belnr as pzbh,c.blart as pzzl,a.docln as bh,c.bktxt as sm,a.rtcur As hbzl,b.SAKAN as kmbh,";
 	        sqlstr=sqlstr+"(Case a.drcrk When 'S' Then a.hsl Else 0 End) As jffse,(Case a.drcrk When 'S' Then a.tsl Else 0 End) As jffse_f ,(Case a.drcrk When 'H' Then -1*a.hsl Else 0 End) As dffse ,(Case a.drcrk When 'H' Then -1*a.tsl Else 0 End) As dffse_f ";
 		  	sqlstr=sqlstr+" from bkpf"+month[i]+" c,FAGLFLEXA0"+month[i]+" a,SKA1 b ,t001 d WHERE  d.KTOPL='"+ls_ktopl+"' and  a.belnr= c.belnr  and b.KTOPL=d.KTOPL and a.RACCT=b.SAKNR ";
 			ExecuteNoQuery(sqlstr);
@@ -233,7 +233,7 @@ namespace RenreZa.Tallanex
 
 		for (int i=0; i<year.Count;i++)
 		{	
-	        sqlstr="alter table pz"+year[i]+" add dxnid char(20) identity";
+	        sqlstr="alter table pz"+year[i]+" add dxnid int identity";
 			ExecuteNoQuery(sqlstr);
 		}	
 		
@@ -247,7 +247,7 @@ namespace RenreZa.Tallanex
 		for (int i=0; i<year.Count;i++)
 		{
 	        sqlstr="insert into c_cwpz (dwid,ndid,kjyear,kjmonth,jzsj,pzbh,pzzl,bh,sm,hbzl,kmbh,jffse,jffse_f,dffse,dffse_f) "; 
-	        sqlstr=sqlstr+"  SELECT 1,1,kjyear,period,gzrq,pzbh,'记',case when trim(bxckh)='' then dxnid else bxckh+'_'+dxnid end,actxt+'_'+bktxt,pzhbdm,kmbh,";
+	        sqlstr=sqlstr+"  SELECT 1,1,kjyear,period,gzrq,pzbh,'记',case when trim(bxckh)='' then convert(varchar(20),dxnid) else bxckh+'_'+convert(varchar(20),dxnid) end,actxt+'_'+bktxt,pzhbdm,kmbh,";
 	        sqlstr=sqlstr+"(Case jdfx When 'S' Then gsdmhbjz Else 0 End) As jffse,(Case jdfx When 'S' Then pzhbjz Else 0 End) As jffse_f ,(Case jdfx When 'H' Then -1*gsdmhbjz Else 0 End) As dffse ,(Case jdfx When 'H' Then -1*pzhbjz Else 0 End) As dffse_f ";
 		  	sqlstr=sqlstr+" FROM pz"+year[i]+"   " ;
 			
@@ -258,7 +258,7 @@ namespace RenreZa.Tallanex
 		for (int i=0; i<year.Count;i++)
 		{
 	        sqlstr="insert into t_hsmx (dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,hbzl,kmbh,hsxmlxbh,hsxmbh,hsxmmc,jffse,jffse_f,dffse,dffse_f) "; 
-	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then dxnid else bxckh+'_'+dxnid end,actxt+'_'+bktxt,pzhbdm,kmbh,'01',gsy,gsy,";
+	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then convert(varchar(20),dxnid) else bxckh+'_'+convert(varchar(20),dxnid) end,actxt+'_'+bktxt,pzhbdm,kmbh,'01',gsy,gsy,";
 	        sqlstr=sqlstr+"(Case jdfx When 'S' Then gsdmhbjz Else 0 End) As jffse,(Case jdfx When 'S' Then pzhbjz Else 0 End) As jffse_f ,(Case jdfx When 'H' Then -1*gsdmhbjz Else 0 End) As dffse ,(Case jdfx When 'H' Then -1*pzhbjz Else 0 End) As dffse_f ";
 		  	sqlstr=sqlstr+" FROM pz"+year[i]+"  where trim(gsy)>''";
 			
@@ -267,7 +267,7 @@ namespace RenreZa.Tallanex
 		for (int i=0; i<year.Count;i++)
 		{
 	        sqlstr="insert into t_hsmx (dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,hbzl,kmbh,hsxmlxbh,hsxmbh,hsxmmc,jffse,jffse_f,dffse,dffse_f) "; 
-	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then dxnid else bxckh+'_'+dxnid end,actxt+'_'+bktxt,pzhbdm,kmbh,'02',kh,kh,";
+	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then convert(varchar(20),dxnid) else bxckh+'_'+convert(varchar(20),dxnid) end,actxt+'_'+bktxt,pzhbdm,kmbh,'02',kh,kh,";
 	        sqlstr=sqlstr+"(Case jdfx When 'S' Then gsdmhbjz Else 0 End) As jffse,(Case jdfx When 'S' Then pzhbjz Else 0 End) As jffse_f ,(Case jdfx When 'H' Then -1*gsdmhbjz Else 0 End) As dffse ,(Case jdfx When 'H' Then -1*pzhbjz Else 0 End) As dffse_f ";
         	sqlstr=sqlstr+" FROM pz"+year[i]+"  where trim(kh)>''";
 			
@@ -277,7 +277,7 @@ namespace RenreZa.Tallanex
 		for (int i=0; i<year.Count;i++)
 		{
 	        sqlstr="insert into t_hsmx (dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,hbzl,kmbh,hsxmlxbh,hsxmbh,hsxmmc,jffse,jffse_f,dffse,dffse_f) "; 
-	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then dxnid else bxckh+'_'+dxnid end,actxt+'_'+bktxt,pzhbdm,kmbh,'gnfw',gnfw,gnfw,";
+	        sqlstr=sqlstr+"SELECT 1,1,kjyear,period,pzbh,'记',case when trim(bxckh)='' then convert(varchar(20),dxnid) else bxckh+'_'+convert(varchar(20),dxnid) end,actxt+'_'+bktxt,pzhbdm,kmbh,'gnfw',gnfw,gnfw,";
 	        sqlstr=sqlstr+"(Case jdfx When 'S' Then gsdmhbjz Else 0 End) As jffse,(Case jdfx When 'S' Then pzhbjz Else 0 End) As jffse_f ,(Case jdfx When 'H' Then -1*gsdmhbjz Else 0 End) As dffse ,(Case jdfx When 'H' Then -1*pzhbjz Else 0 End) As dffse_f ";
 		  	sqlstr=sqlstr+" FROM pz"+year[i]+" where trim(gnfw)>''";
 			ExecuteNoQuery(sqlstr);
