@@ -65,9 +65,9 @@ namespace RenreZa.Tallanex
                 is_sql = "insert into c_wb_hsxm_zz(dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,ws_qcs_f) " +
                          "select 1,1,a.ccode, a.cCurGUID,'" + arZLBH[i] + "',c.ccode,sum(b.iinitamt),sum(b.iinitamt_f) " +
                          "from gl_account a,gl_assistbook b," + arCTable[i] + " c,GL_Currency d " +
-                         "where a.cguid=b.cacctguid and b." + arColumn[i] + "=c.cguid and (b." + arColumn[i] + "<>''" +
+                         "where a.cguid=b.cacctguid and a.cCurGUID=d.cGUID and b." + arColumn[i] + "=c.cguid and (b." + arColumn[i] + "<>''" +
                          "or b." + arColumn[i] + " is not null) and b.iyear=" + beginyear + " and imonth=" + beginmonth +
-                         " group by a.ccode,c.ccode";
+                         " group by a.ccode,a.cCurGUID,c.ccode";
                 ExecuteNoQuery(is_sql);
             }
             for (int i = 0; i < arCTable.Count; i++)
@@ -97,7 +97,7 @@ namespace RenreZa.Tallanex
             for (int i = 0; i < arCTable.Count; i++)
             {
                 is_sql = "if not exists (select ws_qcs from c_hsxm_zz where ws_qcs<>0) " +
-                         "insert into ls_wnhs(kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f) " +
+                         "insert into ls_wnhs(kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dffse_f,dfsl) " +
                          "select d.ccode, '" + arZLBH[i] + "',e.ccode, sum(c.idebitamt),sum(c.idebitamt_f),sum(c.idebitqty)," +
                          "sum(c.icreditamt),sum(c.icreditamt_f),sum(c.icreditqty)" +
                          " from gl_voucher a,gl_voucherline c,gl_account d," + arCTable[i] + " e " +
@@ -354,7 +354,7 @@ namespace RenreZa.Tallanex
                 {
                     is_sql = "insert into c_hsxm_zdb(dwid,ndid,hsxmlxbh,hsxmbh,hsxmmc) select 1,1,'4',a.citem_id+'/'+convert(varchar(10),b.field0),a.citem_name+'/'+b.field2 from g_item a, g_itemss" + arCTable[i] + " b where a.citem_id='" + arCTable[i] + "'";
                 }
-                if (is_softtype == "A9财务管理软件")
+                if (is_softtype == "A9财务管理软件" || is_softtype == "A9财务管理软件(无账套)")
                 {
                     is_sql = "insert into c_hsxm_zdb(dwid,ndid,hsxmlxbh,hsxmbh,hsxmmc) select 1,1,'" + arColumn_1[i] + "',rtrim(mxbh),mxqm from " + arCTable[i] + " where sfmj=0";
                 }
