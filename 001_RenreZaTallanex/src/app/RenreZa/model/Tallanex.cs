@@ -132,7 +132,7 @@ namespace RenreZa.Tallanex
 
 
 
-            s_sql = "select  ROW_NUMBER() OVER (ORDER BY Account_Segment_Name DESC) AS hsxmlxx,GL_Account_Number kmbh,cast(Account_Segment_Number as int),"
+            s_sql = "select  ROW_NUMBER() OVER (partition by GL_Account_Number ORDER BY Account_Segment_Number ASC) AS hsxmlxx,GL_Account_Number kmbh,cast(Account_Segment_Number as int),"
                                 + "(case when right(Corresponding_File,2)='档案'  then  left(Corresponding_File,len(Corresponding_File)-2)  else Corresponding_File  end),"
                                 + "(case when Corresponding_File not like'%档案%' then Corresponding_File+'档案' else Corresponding_File end),"
                                 + "(case when Corresponding_File not like '%档案%' then Corresponding_File+'编码' else left(Corresponding_File,len(Corresponding_File)-2)+'编码' end),"
