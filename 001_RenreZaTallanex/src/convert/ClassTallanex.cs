@@ -48,8 +48,8 @@ public partial class ClassTallanex
             "substr(辅助核算组,f_locate(辅助核算组,'/'," + stringf(ls_count, "00") + ")+1) end)  " +
             "as fzhs,期初余额 as qcs,期初数量 as qcs_sl from 科目余额及发生额 " +
             "where 会计月度=" + beginmonth + " and len(rtrim(辅助核算组))>0 and 币种='人民币') a,c_hsxm_zdb b,会计科目 c where a.fzhs=b.hsxmbh and " +
-            "c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/',1)=0 then " +
-            "辅助核算项  end)=b.hsxmlxmc group by a.kmbh,b.hsxmlxbh,a.fzhs";
+            "c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/'," + stringf(ls_count, "00") + ")>0 then " +
+            "substr(辅助核算项,f_locate(辅助核算项,'/'," + stringf(ls_count, "00") + ")+1) end)=b.hsxmlxmc group by a.kmbh,b.hsxmlxbh,a.fzhs";
         ExecuteNoQuery(ls_sql);
 
         ls_sql = "insert into c_hsxm_zz(dwid,ndid,kmbh,hsxmlxbh,hsxmbh,ws_qcs,jdfx,ws_qcs_sl)" +
@@ -127,8 +127,11 @@ public partial class ClassTallanex
                 "then substr(辅助核算组,f_locate(辅助核算组,'/'," + stringf(k, "00") + "-1)+1) end end)  " +
                 "as fzhs,期初余额 as qcs,期初数量 as qcs_sl from 科目余额及发生额 where 会计月度=" + beginmonth + " and " +
                 "len(rtrim(辅助核算组))>0 and 币种<>'人民币') a,c_hsxm_zdb b,会计科目 c where a.fzhs=b.hsxmbh " +
-                "and c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/',1)=0 then " +
-                "辅助核算项  end)=b.hsxmlxmc " +
+                "and c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/'," + stringf(k, "00") + ")>0 then " +
+                "substr(left(辅助核算项,f_locate(辅助核算项,'/'," + stringf(k, "00") + ")-1)," +
+                "f_locate(辅助核算项,'/'," + stringf(k, "00") + "-1)+1) else " +
+                " case when f_locate(辅助核算项,'/'," + stringf(k, "00") + "-1)>0 then substr(辅助核算项," +
+                "f_locate(辅助核算项,'/'," + stringf(k, "00") + "-1)+1) end end)=b.hsxmlxmc " +
                 "group by a.kmbh,b.hsxmlxbh,a.fzhs,a.wbzl";
             ExecuteNoQuery(ls_sql);
         }
@@ -140,8 +143,8 @@ public partial class ClassTallanex
             stringf(ls_count, "00") + ")+1) end)  as fzhs,期初余额 as qcs,期初数量 as qcs_sl " +
             "from 科目余额及发生额 where 会计月度=" + beginmonth + " and len(rtrim(辅助核算组))>0 " +
             "and 币种<>'人民币') a,c_hsxm_zdb b,会计科目 c where a.fzhs=b.hsxmbh and c.科目编号=a.kmbh " +
-            "and (case when f_locate(辅助核算项,'/',1)=0 then " +
-            "辅助核算项  " +
+            "and (case when f_locate(辅助核算项,'/'," + stringf(ls_count, "00") + ")>0 then " +
+            "substr(辅助核算项,f_locate(辅助核算项,'/'," + stringf(ls_count, "00") + ")+1) " +
             "end)=b.hsxmlxmc group by a.kmbh,b.hsxmlxbh,a.fzhs,a.wbzl";
         ExecuteNoQuery(ls_sql);
 
@@ -242,13 +245,13 @@ public partial class ClassTallanex
         //t_hsmx
         for (int li_row = 0; li_row < ls_辅助项编号.Count; li_row++)
         {
-            ls_sql = " insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,b.记账凭证类型名称,a.记账凭证行号, c.币种名称,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项" + ls_辅助项编号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.借方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a,记账凭证类型 b ,币种 c,自定义档案项 d  where   a.科目编号='" + ls_科目编码[li_row] + "' and a.记账凭证类型编号=b.记账凭证类型编号   and c.币种编码=a.币种编码   and d.档案名称='" + ls_对应档案[li_row] + "'  and len(rtrim(a.辅助项" + ls_辅助项编号[li_row] + "编号))>0 and a.辅助项" + ls_辅助项编号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
+            ls_sql = " insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,b.记账凭证类型名称,a.记账凭证行号, c.币种名称,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项" + ls_辅助项编号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a,记账凭证类型 b ,币种 c,自定义档案项 d  where   a.科目编号='" + ls_科目编码[li_row] + "' and a.记账凭证类型编号=b.记账凭证类型编号   and c.币种编码=a.币种编码   and d.档案名称='" + ls_对应档案[li_row] + "'  and len(rtrim(a.辅助项" + ls_辅助项编号[li_row] + "编号))>0 and a.辅助项" + ls_辅助项编号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
             ExecuteNoQuery(ls_sql);
-            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' )insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_对应档案[li_row] + "',a.辅助项" + ls_辅助项编号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.借方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  a.科目编号='" + ls_科目编码[li_row] + "'  and len(rtrim(a.辅助项" + ls_辅助项编号[li_row] + "编号))>0 and a.辅助项" + ls_辅助项编号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
+            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' )insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_对应档案[li_row] + "',a.辅助项" + ls_辅助项编号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  a.科目编号='" + ls_科目编码[li_row] + "'  and len(rtrim(a.辅助项" + ls_辅助项编号[li_row] + "编号))>0 and a.辅助项" + ls_辅助项编号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
             ExecuteNoQuery(ls_sql);
-            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' ) insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,b.记账凭证类型名称,a.记账凭证行号, a.币种编码,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项" + ls_列号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.借方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a,记账凭证类型 b ,自定义档案项 d  where   a.科目编号='" + ls_科目编码[li_row] + "' and  a.记账凭证类型编号=b.记账凭证类型编号  and d.档案名称='" + ls_对应档案[li_row] + "'  and len(rtrim(a.辅助项" + ls_列号[li_row] + "编号))>0 and a.辅助项" + ls_列号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
+            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' ) insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,hbzl,hl,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,b.记账凭证类型名称,a.记账凭证行号, a.币种编码,a.汇率,a.记账凭证摘要,a.科目编号,d.档案名称,a.辅助项" + ls_列号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a,记账凭证类型 b ,自定义档案项 d  where   a.科目编号='" + ls_科目编码[li_row] + "' and  a.记账凭证类型编号=b.记账凭证类型编号  and d.档案名称='" + ls_对应档案[li_row] + "'  and len(rtrim(a.辅助项" + ls_列号[li_row] + "编号))>0 and a.辅助项" + ls_列号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
             ExecuteNoQuery(ls_sql);
-            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' )insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_对应档案[li_row] + "',a.辅助项" + ls_列号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.借方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  a.科目编号='" + ls_科目编码[li_row] + "'  and len(rtrim(a.辅助项" + ls_列号[li_row] + "编号))>0 and a.辅助项" + ls_列号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
+            ls_sql = "if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_对应档案[li_row] + "' and kmbh='" + ls_科目编码[li_row] + "' )insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_对应档案[li_row] + "',a.辅助项" + ls_列号[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  a.科目编号='" + ls_科目编码[li_row] + "'  and len(rtrim(a.辅助项" + ls_列号[li_row] + "编号))>0 and a.辅助项" + ls_列号[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
             ExecuteNoQuery(ls_sql);
 
         }
@@ -259,7 +262,7 @@ public partial class ClassTallanex
             ExecuteNoQuery(ls_sql);
             ls_sql = "if not exists(select hsxmbh from c_hsxm_zz where hsxmlxbh='" + ls_hsxmlxmc[li_row] + "' ) insert into c_hsxm_zz(dwid,ndid,kmbh,hsxmlxbh,hsxmbh,ws_qcs,jdfx,ws_qcs_sl)select 1,1,a.科目编号,'" + ls_hsxmlxmc[li_row] + "',a.辅助项" + ls_hsxmlxbh[li_row] + "编号,sum( case when a.期初余额方向=b.余额方向 or  a.期初余额方向='平'  then a.期初本币余额 else - a.期初本币余额  end ),b.余额方向,sum(case when a.期初余额方向=b.余额方向 or  a.期初余额方向='平'  then a.期初数量 else -a.期初数量 end) from 科目余额及发生额 a ,会计科目1 b where  a.科目编号=b.科目编号 and 会计年度=" + beginyear + "  and 会计期间号=" + beginmonth + " and len(rtrim(a.辅助项" + ls_hsxmlxbh[li_row] + "编号))>0 and a.辅助项" + ls_hsxmlxbh[li_row] + "编号 is not null  group by a.科目编号,a.辅助项" + ls_hsxmlxbh[li_row] + "编号,b.余额方向";
             ExecuteNoQuery(ls_sql);
-            ls_sql = " if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_hsxmlxmc[li_row] + "' ) insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_hsxmlxmc[li_row] + "',a.辅助项" + ls_hsxmlxbh[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.借方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  len(rtrim(a.辅助项" + ls_hsxmlxbh[li_row] + "编号))>0 and a.辅助项" + ls_hsxmlxbh[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
+            ls_sql = " if not exists(select hsxmbh from t_hsmx where hsxmlxbh='" + ls_hsxmlxmc[li_row] + "' ) insert into t_hsmx(dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,jfsl,dffse,dfsl,dffse_f,jldw,hsxmxh) select 1,1,a.会计年度,a.会计期间号,a.记账凭证编号,a.记账凭证类型编号,a.记账凭证行号, a.记账凭证摘要,a.科目编号,'" + ls_hsxmlxmc[li_row] + "',a.辅助项" + ls_hsxmlxbh[li_row] + "编号,  a.借方本币金额,a.借方原币金额,a.借方数量,  a.贷方本币金额,a.贷方数量,a.贷方原币金额,a.计量单位,a.tallanex_id  from 记账凭证 a  where  len(rtrim(a.辅助项" + ls_hsxmlxbh[li_row] + "编号))>0 and a.辅助项" + ls_hsxmlxbh[li_row] + "编号 is not null   and a.会计年度=" + beginyear + " and a.会计期间号 between " + beginmonth + " and " + endmonth + " and (" + sfsh + "=0 or len(a.审核人)>0) ";
             ExecuteNoQuery(ls_sql);
         }
     }
