@@ -135,7 +135,7 @@ public partial class ClassTallanex
 
         for (int l_Idx = 0; l_Idx < ls_table.Count; l_Idx++)
         {
-            ls_sql = "alter table " + ls_table[l_Idx] + " add hsid varchar(50) identity";
+            ls_sql = "alter table " + ls_table[l_Idx] + " add hsid int identity";
             ExecuteNoQuery(ls_sql);
         }
 
@@ -225,7 +225,7 @@ public partial class ClassTallanex
         {
             for (int l_Idx = 0; l_Idx < ls_table.Count; l_Idx++)
             {
-                ls_sql = "insert into temp_hsqc (fnumber,hsxmlxbh,hsxmbh,qc,qc_sl)  "
+                ls_sql = "insert into temp_hsqcs (fnumber,hsxmlxbh,hsxmbh,qc,qc_sl)  "
                     + "select d.fnumber,a.hsxmlxbh,a.hsxmbh,sum(c.fendbalancelocal) as qc,sum(c.fendqty) as qc_sl"
                     + " from c_hsxm_zdb a,t_bd_assistanthg b,t_gl_assistbalance c,t_bd_accountview d,t_bd_currency e,t_bd_period f "
                     + "where a.other3=b." + ls_table_src[l_Idx] + " and b.fid=c.fassistgrpid and c.faccountid=d.fid and e.fid=c.fcurrencyid "
@@ -238,7 +238,7 @@ public partial class ClassTallanex
             }
         }
 
-        ls_sql = "update c_hsxm_zz set ws_qcs=t.qc,ws_qcs_sl=t.qc_sl from  temp_hsqc t where  t.fnumber=c_hsxm_zz.kmbh and t.hsxmlxbh=c_hsxm_zz.hsxmlxbh and t.hsxmbh=c_hsxm_zz.hsxmbh";
+        ls_sql = "update c_hsxm_zz set ws_qcs=t.qc,ws_qcs_sl=t.qc_sl from  temp_hsqcs t where  t.fnumber=c_hsxm_zz.kmbh and t.hsxmlxbh=c_hsxm_zz.hsxmlxbh and t.hsxmbh=c_hsxm_zz.hsxmbh";
         ExecuteNoQuery(ls_sql);
     }
 }
