@@ -131,7 +131,8 @@ public static class AccountTallanexClass
 
         // 收集每条分录的辅助组合（有序集合 "type|bh;type2|bh2"），按分录唯一键聚合
         var voucherCombos = new Dictionary<string, SortedSet<(string, string)>>();
-        foreach (var row in sa.Query("SELECT kjyear, kjmonth, pzzl, pzbh, bh, kmbh, hsxmlxbh, hsxmbh FROM t_hsmx"))
+        var bhCol = hasCol("t_hsmx", "bh") ? "bh" : (hasCol("t_hsmx", "xh") ? "xh" : "CAST(0 AS INTEGER)");
+        foreach (var row in sa.Query($"SELECT kjyear, kjmonth, pzzl, pzbh, {bhCol} AS bh, kmbh, hsxmlxbh, hsxmbh FROM t_hsmx"))
         {
             var key = VKey(row[0], row[1], row[2], row[3], row[4], row[5]);
             var combo = (TrimToEmpty(row[6]), TrimToEmpty(row[7]));
