@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json;
@@ -12,6 +13,7 @@ namespace MiviNor.Controllers;
 [Route("api/events")]
 public sealed class FrontendEventsController : ControllerBase
 {
+    private static readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> SendLocks = new();
     [HttpGet("drain")]
     public ActionResult<IReadOnlyList<FrontendEventEnvelope>> Drain([FromQuery] int maxItems = 100)
     {
@@ -147,6 +149,15 @@ public sealed class FrontendEventsController : ControllerBase
     private static async Task SendTextAsync(WebSocket ws, string text, CancellationToken cancellationToken)
     {
         var bytes = Encoding.UTF8.GetBytes(text);
-        await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+        var gate = SendLocks.GetValue(ws, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(cancellationToken);
+        try
+        {
+            await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+        }
+        finally
+        {
+            gate.Release();
+        }
     }
 }
