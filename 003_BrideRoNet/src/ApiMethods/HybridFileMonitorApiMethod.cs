@@ -33,19 +33,19 @@ namespace BrideRo.Net.ApiMethods
                 switch (action.ToLower())
                 {
                     case "start":
-                        return SuccessResult(StartHybridMonitoringWithRagFlowAsync(workroot, parameters).Result);
+                        return WrapResult(StartHybridMonitoringWithRagFlowAsync(workroot, parameters).Result);
                     case "stop":
-                        return SuccessResult(StopHybridMonitoringAsync().Result);
+                        return WrapResult(StopHybridMonitoringAsync().Result);
                     case "stats":
-                        return SuccessResult(GetHybridMonitoringStatsAsync().Result);
+                        return WrapResult(GetHybridMonitoringStatsAsync().Result);
                     case "restart":
-                        return SuccessResult(RestartRealTimeMonitoringAsync().Result);
+                        return WrapResult(RestartRealTimeMonitoringAsync().Result);
                     case "ragflow_status":
-                        return SuccessResult(GetRagFlowStatusAsync().Result);
+                        return WrapResult(GetRagFlowStatusAsync().Result);
                     case "ragflow_report":
-                        return SuccessResult(GetRagFlowReportAsync().Result);
+                        return WrapResult(GetRagFlowReportAsync().Result);
                     case "ragflow_trigger":
-                        return SuccessResult(TriggerRagFlowCheckAsync().Result);
+                        return WrapResult(TriggerRagFlowCheckAsync().Result);
                     default:
                         return FailResult("INVALID_PARAMETERS", $"Unknown action: {action}");
                 }
@@ -312,6 +312,13 @@ namespace BrideRo.Net.ApiMethods
                 _logger.LogError(ex, "Error triggering RagFlow check");
                 return Task.FromResult<object>(new { error = $"Failed to trigger RagFlow check: {ex.Message}" });
             }
+        }
+
+        private object WrapResult(object result)
+        {
+            // 带 isRunning 的是状态应答（未运行不是失败）
+            var error = result?.GetType().GetProperty("isRunning") == null ? result?.GetType().GetProperty("error")?.GetValue(result) as string : null;
+            return error != null ? SystemErrorResult(error, null) : SuccessResult(result);
         }
 
         private void StopAllServices()
