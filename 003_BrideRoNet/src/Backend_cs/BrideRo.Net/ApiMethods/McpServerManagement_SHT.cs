@@ -89,7 +89,7 @@ namespace BrideRo.Net.ApiMethods
                 // 验证必需参数
                 if (string.IsNullOrEmpty(contentRootPath))
                 {
-                    return Task.FromResult<object>(new { message = "contentRootPath is required" });
+                    throw new ArgumentException("contentRootPath is required");
                 }
 
                 // 检查工作空间ID是否提供，如果未提供则生成一个
@@ -118,7 +118,7 @@ namespace BrideRo.Net.ApiMethods
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error starting MCP server");
-                return Task.FromResult<object>(new { message = $"Failed to start MCP server: {ex.Message}" });
+                throw;
             }
         }
 
@@ -177,7 +177,7 @@ namespace BrideRo.Net.ApiMethods
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error restarting MCP server");
-                return new { message = $"Failed to restart MCP server: {ex.Message}" };
+                throw;
             }
         }
 
