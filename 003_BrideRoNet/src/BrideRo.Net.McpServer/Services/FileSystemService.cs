@@ -150,6 +150,11 @@ public class FileSystemService
     {
         var fullPath = GetSafePath(path);
 
+        if (Path.TrimEndingDirectorySeparator(fullPath).Equals(Path.TrimEndingDirectorySeparator(_rootPath), StringComparison.OrdinalIgnoreCase))
+        {
+            throw new UnauthorizedAccessException($"Deleting the root directory is not allowed: {path}");
+        }
+
         if (File.Exists(fullPath))
         {
             var trashPath = MoveToTrash(fullPath, isDirectory: false);
