@@ -663,10 +663,10 @@ public class AccountXjyClass
             for (int i = 0; i < fileListLength; i++)
             {
                 var pair = fs.ReadZipEntry();
-                var filename = pair.Key.Split("\\").Last().ToLower();
+                var filename = pair.Key.Split('\\', '/').Last().ToLower();
                 var destPath = Path.GetFullPath(Path.Join(dirPath, filename));
                 Console.WriteLine($"Extracting {pair.Key} to {destPath} ...");
-                using (var ofs = File.OpenWrite(destPath))
+                using (var ofs = File.Create(destPath))
                 {
                     pair.Value.ForEach(v =>
                     {
