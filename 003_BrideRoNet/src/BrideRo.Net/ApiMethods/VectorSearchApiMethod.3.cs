@@ -5,7 +5,7 @@ using BrideRo.Net.Services.VectorStore;
 namespace BrideRo.Net.ApiMethods
 {
     [ApiMethod("VectorSearch", Description = "Vector search and semantic similarity operations", Module = "VectorSearch")]
-    public class VectorSearchApiMethod : ApiMethodBase
+    public partial class VectorSearchApiMethod : ApiMethodBase
     {
     }
 }
