@@ -46,7 +46,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
     public async Task AssetDeclaration_export_fills_mapped_sheets_from_the_account_db()
     {
         using var root = new TempRoot();
-        CreateAccountDb(root, "acc.sqlite", Balances);
+        CreateAccountDb(root, "acc.sqlite", [.. Balances, ("110101", "股票", "借", "1", 3000m)]);
 
         var result = await sidecar.InvokeAsync("AssetDeclarationExport", root.Path, new
         {
@@ -66,6 +66,8 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         Assert.Equal("库存现金", cash.Cell(7, 2).GetString());
         Assert.Equal(12345.67, cash.Cell(7, 6).GetDouble());
         Assert.Equal(500000d, workbook.Worksheet("3-1-2银行存款").Cell(7, 7).GetDouble());
+        // 交易性股票只进 3-2-1，不再同时计入其他货币资金
+        Assert.Equal((3000d, true), (workbook.Worksheet("3-2-1交易性-股票").Cell(7, 7).GetDouble(), workbook.Worksheet("3-1-3其他货币资金").Cell(7, 2).IsEmpty()));
 
         // 辅助核算：应付账款按 AUX_DETAIL 的 ITEM_NAME 拆行，并带出最近一张凭证
         var payable = workbook.Worksheet("5-5应付账款");
