@@ -103,7 +103,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         using var root = new TempRoot();
         // 带库存股（借方）且平衡的帐套：资产 512345.67 = 负债 80000 + 实收资本 442345.67 − 库存股 10000
         CreateAccountDb(root, "acc.sqlite", [.. Balances[..4], ("4001", "实收资本", "贷", "1", 442345.67m), ("4201", "库存股", "借", "1", 10000m)]);
-        CreateAccountDb(root, "prev.sqlite", ("1001", "库存现金", "借", "1", 1000m));
+        CreateAccountDb(root, "prev.sqlite", ("1001", "库存现金", "借", "1", 1000m), ("1121", "应收票据", "借", "1", 2000m));
 
         var result = await sidecar.InvokeAsync("DcfBaseExport", root.Path, new
         {
@@ -124,6 +124,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         Assert.Equal(512.35, report.Cell("F15").GetDouble());  // (12345.67 + 500000) × 0.001
         Assert.Equal(80d, report.Cell("F55").GetDouble());     // 贷方 80000，负债取正
         Assert.Equal(1d, report.Cell("E15").GetDouble());      // 前1年取自 periodAccounts 指定的帐套
+        Assert.Equal((0d, 2d), (report.Cell("E17").GetDouble(), report.Cell("E18").GetDouble()));  // 应收票据只计入 R18，不计入衍生金融资产
         Assert.True(report.Cell("C15").IsEmpty());             // 前3年未配置，留空
         Assert.Equal(-10d, report.Cell("F82").GetDouble());    // 减：库存股 以负数写入
         Assert.Equal("平衡", report.Cell("F92").GetString());  // 模板的检查公式
