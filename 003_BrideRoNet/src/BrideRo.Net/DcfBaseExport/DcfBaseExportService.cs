@@ -103,6 +103,10 @@ public sealed class DcfBaseExportService
 
             var relPath = req.ExportRelPath!.TrimStart('/', '\\').Replace('\\', '/');
             var fullPath = Path.GetFullPath(Path.Combine(workroot, relPath));
+            var relToRoot = Path.GetRelativePath(Path.GetFullPath(workroot), fullPath);
+            if (relToRoot == ".." || relToRoot.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+                || relToRoot.StartsWith("../", StringComparison.Ordinal) || Path.IsPathRooted(relToRoot))
+                throw new InvalidOperationException("ExportRelPath 超出 workroot 范围: " + req.ExportRelPath);
 
             var dir = Path.GetDirectoryName(fullPath);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
