@@ -30,6 +30,7 @@ public class FileMonitorService : IDisposable
     private readonly HashSet<string> _ignoredFiles;
     private readonly RagFlowService? _ragFlowService;
     private bool _disposed = false;
+    private int _isScanning = 0;
 
     private static readonly string[] DefaultSupportedExtensions = new string[] {
         ".xlsx", ".xls", ".csv", ".txt", ".json", ".xml",
@@ -103,6 +104,9 @@ public class FileMonitorService : IDisposable
         if (_disposed || _cancellationTokenSource.Token.IsCancellationRequested)
             return;
 
+        if (Interlocked.CompareExchange(ref _isScanning, 1, 0) != 0)
+            return;
+
         try
         {
             await MonitorFilesAsync(_cancellationTokenSource.Token);
@@ -110,6 +114,10 @@ public class FileMonitorService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error during file monitoring");
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _isScanning, 0);
         }
     }
 
@@ -189,7 +197,16 @@ public class FileMonitorService : IDisposable
             if (cancellationToken.IsCancellationRequested)
                 break;
 
-            var md5Hash = await CalculateMd5HashAsync(fileInfo.FullName, cancellationToken);
+            string md5Hash;
+            try
+            {
+                md5Hash = await CalculateMd5HashAsync(fileInfo.FullName, cancellationToken);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                _logger.LogWarning(ex, "Unable to read file: {RelativePath}", relativePath);
+                continue;
+            }
 
             if (existingItems.TryGetValue(relativePath, out var existingItem))
             {
@@ -432,7 +449,11 @@ public class FileMonitorService : IDisposable
             return;
 
         // Skip if directory should be ignored
-        if (ShouldIgnoreDirectory(directoryInfo.FullName))
+        var isMonitorRoot = string.Equals(
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(directoryInfo.FullName)),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(_monitorPath)),
+            StringComparison.Ordinal);
+        if (!isMonitorRoot && ShouldIgnoreDirectory(directoryInfo.FullName))
         {
             return;
         }
