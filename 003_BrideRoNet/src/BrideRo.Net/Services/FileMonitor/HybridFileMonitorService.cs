@@ -543,7 +543,7 @@ namespace BrideRo.Net.Services.FileMonitor
             var items = await connection.QueryAsync<FileMonitorItem>(
                 "SELECT * FROM FileMonitorItems WHERE Status != @DeletedStatus", 
                 new { DeletedStatus = "Deleted" });
-            return items.ToDictionary(item => item.RelativePath, item => item, StringComparer.OrdinalIgnoreCase);
+            return items.ToDictionary(item => item.RelativePath, item => item, StringComparer.Ordinal);
         }
 
         private async Task<int> ProcessFileChangesAsync(Dictionary<string, FileInfo> currentFiles, Dictionary<string, FileMonitorItem> existingItems, CancellationToken cancellationToken)
@@ -559,20 +559,28 @@ namespace BrideRo.Net.Services.FileMonitor
                 var relativePath = kvp.Key;
                 var fileInfo = kvp.Value;
 
-                if (existingItems.TryGetValue(relativePath, out var existingItem))
+                try
                 {
-                    // File exists in database, check if it has changed
-                    if (await HasFileChangedAsync(fileInfo, existingItem))
+                    if (existingItems.TryGetValue(relativePath, out var existingItem))
                     {
-                        await UpdateFileItemAsync(fileInfo, existingItem);
+                        // File exists in database, check if it has changed
+                        if (await HasFileChangedAsync(fileInfo, existingItem))
+                        {
+                            await UpdateFileItemAsync(fileInfo, existingItem);
+                            changesDetected++;
+                        }
+                    }
+                    else
+                    {
+                        // New file, add to database
+                        await AddFileItemAsync(fileInfo, relativePath);
                         changesDetected++;
                     }
                 }
-                else
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    // New file, add to database
-                    await AddFileItemAsync(fileInfo, relativePath);
-                    changesDetected++;
+                    // A locked/unreadable file must not end the scan: later files and deletion detection still run
+                    _logger.LogWarning(ex, "Unable to read file: {RelativePath}", relativePath);
                 }
             }
 
@@ -698,6 +706,14 @@ namespace BrideRo.Net.Services.FileMonitor
         {
             try
             {
+                var segments = Path.GetRelativePath(_monitorPath, path)
+                    .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                for (int i = 0; i < segments.Length - 1; i++)
+                {
+                    if (ShouldIgnoreDirectory(segments[i]))
+                        return true;
+                }
+
                 if (Directory.Exists(path))
                 {
                     return ShouldIgnoreDirectory(path);
