@@ -201,7 +201,10 @@ namespace BrideRo.Net.Services
                     return (false, "Configuration JSON cannot be empty");
                 }
 
-                var configuration = JsonSerializer.Deserialize<McpToolsConfigurationRequest>(configJson);
+                var configuration = JsonSerializer.Deserialize<McpToolsConfigurationRequest>(configJson, new JsonSerializerOptions
+                {
+                    PropertyNameCaseInsensitive = true
+                });
                 if (configuration == null)
                 {
                     return (false, "Invalid configuration format");
