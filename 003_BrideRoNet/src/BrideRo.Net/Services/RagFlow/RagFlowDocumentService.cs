@@ -51,39 +51,55 @@ namespace BrideRo.Net.Services.RagFlow
             {
                 _logger.LogInformation($"Fetching documents from dataset: {datasetId}");
 
-                // 使用新的 SDK 方法列出文档
-                string result = await _ragFlowClient.ListDocumentsAsync(
-                    datasetId,
-                    1,
-                    30,
-                    "create_time",
-                    true,
-                    null,
-                    null,
-                    null,
-                    cancellationToken);
-
-                if (!string.IsNullOrEmpty(result))
+                // 使用新的 SDK 方法逐页列出文档
+                const int pageSize = 30;
+                var allDocuments = new List<RagFlowDocument>();
+                int page = 1;
+                while (true)
                 {
+                    string result = await _ragFlowClient.ListDocumentsAsync(
+                        datasetId,
+                        page,
+                        pageSize,
+                        "create_time",
+                        true,
+                        null,
+                        null,
+                        null,
+                        cancellationToken);
+
+                    if (string.IsNullOrEmpty(result))
+                    {
+                        if (page == 1)
+                        {
+                            _logger.LogError($"Failed to list documents for dataset {datasetId}: SDK returned null response");
+                            return null;
+                        }
+                        break;
+                    }
+
                     // 解析结果为 RagFlowListDocumentsResponse
                     var response = JsonSerializer.Deserialize<RagFlowListDocumentsResponse>(result);
 
-                    if (response?.Data != null)
+                    if (response?.Data == null || response.Data.Count == 0)
                     {
-                        _logger.LogInformation($"Retrieved {response.Data.Count} documents from dataset {datasetId}");
-                        return response.Data;
+                        if (page == 1 && response?.Data == null)
+                        {
+                            _logger.LogWarning($"No documents data in response for dataset {datasetId}");
+                        }
+                        break;
                     }
-                    else
+
+                    allDocuments.AddRange(response.Data);
+                    if (response.Data.Count < pageSize)
                     {
-                        _logger.LogWarning($"No documents data in response for dataset {datasetId}");
-                        return new List<RagFlowDocument>();
+                        break;
                     }
+                    page++;
                 }
-                else
-                {
-                    _logger.LogError($"Failed to list documents for dataset {datasetId}: SDK returned null response");
-                    return null;
-                }
+
+                _logger.LogInformation($"Retrieved {allDocuments.Count} documents from dataset {datasetId}");
+                return allDocuments;
             }
             catch (Exception ex)
             {
