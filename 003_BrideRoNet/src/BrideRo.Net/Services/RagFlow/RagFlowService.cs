@@ -28,6 +28,7 @@ namespace BrideRo.Net.Services.RagFlow
         private readonly Timer? _pollTimer;
         private readonly CancellationTokenSource _cancellationTokenSource;
         private readonly RagFlowUploadService _uploadService;
+        private int _isPolling;
 
         // Database service for centralized database operations
         private readonly IRagFlowDatabaseService _databaseService;
@@ -105,6 +106,9 @@ namespace BrideRo.Net.Services.RagFlow
             if (_cancellationTokenSource.Token.IsCancellationRequested)
                 return;
 
+            if (Interlocked.CompareExchange(ref _isPolling, 1, 0) != 0)
+                return;
+
             try
             {
                 Utils.UnifiedLogger.LogStart(_logger, "RagFlowService", "Starting task polling and scheduling");
@@ -149,6 +153,10 @@ namespace BrideRo.Net.Services.RagFlow
             catch (Exception ex)
             {
                 Utils.UnifiedLogger.LogError(_logger, "RagFlowService", ex, "Error occurred during task polling and scheduling");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _isPolling, 0);
             }
         }
 
@@ -356,7 +364,7 @@ namespace BrideRo.Net.Services.RagFlow
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Error checking if file exists for MD5: {md5Hash}");
-                return false;
+                throw;
             }
         }
 
