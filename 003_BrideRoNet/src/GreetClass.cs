@@ -399,8 +399,8 @@ List<Dictionary<string, object>> jsonData, DateTime baseDate, DateTime forecastE
                 }, cts.Token)).ToList();
 
                 // 等待所有任务完成或出错
-                var completedTask = await Task.WhenAny(tasks.Concat(new[] { (Task)errorTcs.Task }));
-                if (completedTask == errorTcs.Task)
+                var completedTask = await Task.WhenAny(Task.WhenAll(tasks), errorTcs.Task);
+                if (completedTask == errorTcs.Task || errorTcs.Task.IsFaulted)
                 {
                     try { await errorTcs.Task; } catch (Exception) { throw; }
                 }
