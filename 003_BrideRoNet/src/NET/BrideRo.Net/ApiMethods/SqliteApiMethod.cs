@@ -34,17 +34,36 @@ public class SqliteApiMethod : ApiMethodBase
             {
                 return FailResult("MISSING_PARAMETER", "dbPath is required when executing sql query");
             }
-            var queryResult = AccountDatabase.SqliteExecuteQuery(Path.GetFullPath(Path.Join(workroot,dbPath)), sql);
+            var fullDbPath = Path.GetFullPath(Path.Join(workroot,dbPath));
+            if (!IsUnderRoot(workroot, fullDbPath))
+            {
+                return FailResult("INVALID_PARAMETERS", "dbPath must be inside the work root");
+            }
+            var queryResult = AccountDatabase.SqliteExecuteQuery(fullDbPath, sql);
             return SuccessResult(queryResult);
         }
 
         // 处理仅 dirPath 模式
         if (!string.IsNullOrEmpty(dirPath))
         {
-            var scanResult = AccountDatabase.ListDbFiles(Path.GetFullPath(Path.Join(workroot,dirPath)));
+            var fullDirPath = Path.GetFullPath(Path.Join(workroot,dirPath));
+            if (!IsUnderRoot(workroot, fullDirPath))
+            {
+                return FailResult("INVALID_PARAMETERS", "dirPath must be inside the work root");
+            }
+            var scanResult = AccountDatabase.ListDbFiles(fullDirPath);
             return SuccessResult(scanResult);
         }
         return FailResult("INVALID_PARAMETERS", "Either (dbPath, sql) or dirPath must be provided");
+    }
+
+    /// <summary>
+    /// 判断完整路径是否位于工作根目录之内
+    /// </summary>
+    private static bool IsUnderRoot(string workroot, string fullPath)
+    {
+        var rel = Path.GetRelativePath(Path.GetFullPath(workroot), fullPath);
+        return rel != ".." && !rel.StartsWith(".." + Path.DirectorySeparatorChar) && !Path.IsPathRooted(rel);
     }
 
     /// <summary>
