@@ -88,7 +88,7 @@ namespace BrideRo.Net
                         else if (ext == ".csv" || ext == ".tsv")
                         {
                             // CSV / TSV 用文本分隔符解析
-                            workbook = app.Workbooks.Open(ms, ",");
+                            workbook = app.Workbooks.Open(ms, ext == ".tsv" ? "\t" : ",");
                         }
                         else if (ext == ".xlsx" || ext == ".xlsm" || ext == ".xltx" || ext == ".xltm")
                         {
@@ -471,7 +471,7 @@ namespace BrideRo.Net
                         
                         // 找到内容位置并设置工作表可见性
                         var (firstRow, lastRow) = FindContentRowRange(worksheet);
-                        if (firstRow == lastRow)
+                        if (firstRow == lastRow && (firstRow <= 0 || !IsNumeric(worksheet.Range[firstRow, 1].Text?.Trim() ?? "")))
                         {
                             // 设置隐藏
                             worksheet.Visibility = Syncfusion.XlsIO.WorksheetVisibility.Hidden;
@@ -489,7 +489,8 @@ namespace BrideRo.Net
                 }
 
                 // 为了正确保存Excel文件，先创建临时文件，保存后再读取并返回
-                string tempFilePath = Path.GetTempFileName().Replace(".tmp", ".xlsx");
+                string tempBasePath = Path.GetTempFileName();
+                string tempFilePath = tempBasePath.Replace(".tmp", ".xlsx");
                 Console.WriteLine($"临时文件保存位置: {tempFilePath}");
 
                 // 使用同步方法保存到临时文件
@@ -550,6 +551,18 @@ namespace BrideRo.Net
                     Console.WriteLine($"保存临时文件时出错: {saveEx.GetType().Name}: {saveEx.Message}");
                     Console.WriteLine($"异常堆栈: {saveEx.StackTrace}");
                     return Task.FromResult<object>(new { filename = "", content = "", filetype = saveEx.Message });
+                }
+                finally
+                {
+                    try
+                    {
+                        System.IO.File.Delete(tempFilePath);
+                        System.IO.File.Delete(tempBasePath);
+                    }
+                    catch (Exception delEx)
+                    {
+                        Console.WriteLine($"删除临时文件失败: {delEx.Message}");
+                    }
                 }
             }
             catch (Exception ex)
