@@ -133,13 +133,14 @@ namespace BrideRo.Net.Services
             var row = ipcRange.Find(d => d.ContainsKey("国际分类") && d["国际分类"].Equals(searchKey));
             if (row != null)
             {
-                string ipcDescription = row["国际分类描述"].ToString();
-                string averageIPAYears = row["平均经济年限"].ToString();
+                string ipcDescription = row.TryGetValue("国际分类描述", out var descText) ? descText : "";
+                string averageIPAYears = row.TryGetValue("平均经济年限", out var yearsText) ? yearsText : "";
+                string curveType = row.TryGetValue("生存曲线类型", out var typeText) ? typeText : "";
 
                 string ipaLevel = "";
-                if (!string.IsNullOrEmpty(row["生存曲线类型"]))
+                if (!string.IsNullOrEmpty(curveType))
                 {
-                    ipaLevel = "IOWA-" + row["生存曲线类型"];
+                    ipaLevel = "IOWA-" + curveType;
                 }
 
                 return new IAIowaLevelInfo()
@@ -311,6 +312,7 @@ namespace BrideRo.Net.Services
                 {
                     foreach (ICell cell in row)
                     {
+                        j = cell.ColumnIndex - startCol;
                         if (j > colCount)
                         {
                             break;
