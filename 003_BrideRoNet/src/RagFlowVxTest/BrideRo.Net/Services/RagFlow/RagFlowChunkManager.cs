@@ -117,6 +117,12 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
+                // 确保数据库和表存在
+                if (!File.Exists(_databasePath))
+                {
+                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
+                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
+                }
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 // 重要性评分功能已移除，改为按 Id 升序排序
@@ -150,6 +156,12 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
+                // 确保数据库和表存在
+                if (!File.Exists(_databasePath))
+                {
+                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
+                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
+                }
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 var sql = @"DELETE FROM RagFlowChunks WHERE UPPER(DocumentMd5Hash) = @md5Hash";
@@ -177,6 +189,12 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
+                // 确保数据库和表存在
+                if (!File.Exists(_databasePath))
+                {
+                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
+                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
+                }
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 var sql = "SELECT COUNT(*) as TotalChunks, 0.0 as AvgImportanceScore FROM RagFlowChunks WHERE IsDeleted = 0";
