@@ -276,7 +276,7 @@ public class RagFlowVectorStoreService : IRagFlowVectorStoreService
             };
 
             // 执行向量搜索
-            var searchResults = _collection.SearchAsync(query, options.Top, searchOptions);
+            var searchResults = _collection.SearchAsync(query, options.Top + Math.Max(options.Skip, 0), searchOptions);
 
             var results = new List<VectorSearchResult>();
 
