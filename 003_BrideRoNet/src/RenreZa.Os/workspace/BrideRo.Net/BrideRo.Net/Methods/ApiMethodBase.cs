@@ -29,6 +29,14 @@ public abstract class ApiMethodBase : IDisposable
         {
             return task.ContinueWith(t =>
             {
+                if (t.IsFaulted || t.IsCanceled)
+                {
+                    return (object)new GreetClass.DotNetApiResponse
+                    {
+                        success = false,
+                        message = (t.Exception?.GetBaseException() ?? new TaskCanceledException(t)).Message
+                    };
+                }
                 object? value = null;
                 var resultProp = t.GetType().GetProperty("Result");
                 if (resultProp != null)
