@@ -178,8 +178,15 @@ namespace BrideRo.Net
         private static string ConvertDocumentStreamToSfdt(Stream stream, FormatType formatType)
         {
             WordDocument.MetafileImageParsed += OnMetafileImageParsed;
-            WordDocument document = WordDocument.Load(stream, formatType);
-            WordDocument.MetafileImageParsed -= OnMetafileImageParsed;
+            WordDocument document;
+            try
+            {
+                document = WordDocument.Load(stream, formatType);
+            }
+            finally
+            {
+                WordDocument.MetafileImageParsed -= OnMetafileImageParsed;
+            }
 
             try
             {
@@ -200,8 +207,15 @@ namespace BrideRo.Net
         private static string ConvertDocumentStringToSfdt(string content, FormatType formatType)
         {
             WordDocument.MetafileImageParsed += OnMetafileImageParsed;
-            WordDocument document = WordDocument.LoadString(content, formatType);
-            WordDocument.MetafileImageParsed -= OnMetafileImageParsed;
+            WordDocument document;
+            try
+            {
+                document = WordDocument.LoadString(content, formatType);
+            }
+            finally
+            {
+                WordDocument.MetafileImageParsed -= OnMetafileImageParsed;
+            }
 
             try
             {
