@@ -139,6 +139,7 @@ namespace BrideRo.Net.Services
                 try
                 {
                     _fileWriter?.Dispose();
+                    _fileWriter = null;
 
                     // 确保目录存在
                     var directory = Path.GetDirectoryName(logFilePath);
