@@ -149,6 +149,11 @@ namespace BrideRo.Net.Services.RagFlow.TaskAsync
                     }
                 }
 
+                if (hasMorePages)
+                {
+                    allChunks.Clear();
+                }
+
                 _logger.LogInformation($"所有 chunks 获取完成，共 {allChunks.Count} 个: MD5={task.Md5Hash}, DocumentId={task.RagFlowDocumentId}");
 
                 // 保存切片数据到数据库
