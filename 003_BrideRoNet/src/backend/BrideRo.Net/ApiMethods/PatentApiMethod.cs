@@ -103,11 +103,11 @@ namespace BrideRo.Net.ApiMethods
             else
             {
                 var jo = parameters as JObject;
-                if (jo != null) json = (jo["json"] ?? jo["data"] ?? jo["jsonString"])?.ToString() ?? string.Empty;
+                if (jo != null) json = (jo["json"] ?? jo["data"] ?? jo["Data"] ?? jo["jsonString"])?.ToString() ?? string.Empty;
                 else
                 {
                     dynamic p = parameters;
-                    json = (p.json ?? p.data ?? p.jsonString)?.ToString() ?? string.Empty;
+                    json = (TryGetMember(() => p.json) ?? TryGetMember(() => p.data) ?? TryGetMember(() => p.jsonString))?.ToString() ?? string.Empty;
                 }
             }
 
@@ -116,6 +116,12 @@ namespace BrideRo.Net.ApiMethods
 
             var response = TELTAVEXPatentLifeCycleGRpcClass.DocumentOutpt_button_Click(workroot, json).GetAwaiter().GetResult();
             return SuccessResult(response);
+        }
+
+        private static object TryGetMember(Func<object> getter)
+        {
+            try { return getter(); }
+            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return null; }
         }
     }
 }
