@@ -111,6 +111,9 @@ public sealed class AssetDeclarationExportService
                 throw new InvalidOperationException("ExportRelPath 未设置（前端必须给出以 / 开头的相对路径）");
             var normalized = req.ExportRelPath.TrimStart('/', '\\').Replace('\\', '/');
             var output = Path.GetFullPath(Path.Combine(workroot, normalized));
+            var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(workroot)) + Path.DirectorySeparatorChar;
+            if (!output.StartsWith(rootFull, StringComparison.Ordinal))
+                throw new InvalidOperationException($"ExportRelPath 超出 workroot 范围: {req.ExportRelPath}");
             var outDir = Path.GetDirectoryName(output);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir)) Directory.CreateDirectory(outDir);
             wb.SaveAs(output);
