@@ -393,7 +393,7 @@ $@"
 
     private static void auxinit(SqliteConnection connection, int year)
     {
-        using (var cmd4 = new SqliteCommand(@"CREATE TABLE IAM_AUX_ITEM AS
+        using (var cmd4 = new SqliteCommand(@"CREATE TABLE IF NOT EXISTS IAM_AUX_ITEM AS
                 SELECT
                     t.fitemid AS AUX_CODE,
                     t.fname AS AUX_NAME,
@@ -625,7 +625,7 @@ $@"
                 var tables = new List<string>();
                 using (var command = connection.CreateCommand())
                 {
-                    command.CommandText = "SELECT name FROM sqlite_master WHERE type='table';";
+                    command.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND substr(name, 1, 7) <> 'sqlite_';";
                     using var reader = command.ExecuteReader();
                     while (reader.Read())
                     {
