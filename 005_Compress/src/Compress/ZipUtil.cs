@@ -86,7 +86,7 @@ public class ZipUtil
                             i = zipStream.Read(block, 0, block.Length);
                             outputStream.Write(block, 0, i);
                         }
-                        while (i == block.Length);
+                        while (i > 0);
                     }
                 }
             }
@@ -149,7 +149,7 @@ public class ZipUtil
                         i = zipStream.Read(block, 0, block.Length);
                         outputStream.Write(block, 0, i);
                     }
-                    while (i == block.Length);
+                    while (i > 0);
                     outputStream.Position = 0;
                     return outputStream;
                 }
