@@ -6,23 +6,23 @@ using BrideRo.Net.Models;
 namespace BrideRo.Net;
 
 /// <summary>
-/// APIÊñπÊ≥ïÂü∫Á±ªÔºåÊâÄÊúâÁªü‰∏ÄÊ†ºÂºèÁöÑAPIÊñπÊ≥ïÈÉΩÂ∫îÁªßÊâøÊ≠§Á±ª
+/// API方法基类，所有统一格式的API方法都应继承此类
 /// </summary>
 public abstract class ApiMethodBase : IDisposable
 {
     /// <summary>
-    /// APIÊâßË°åÊñπÊ≥ïÔºåÁî±ÂÖ∑‰ΩìAPIÂÆûÁé∞
+    /// API执行方法，由具体API实现
     /// </summary>
-    /// <param name="workroot">Â∑•‰ΩúÁõÆÂΩï</param>
-    /// <param name="parameters">APIÂèÇÊï∞</param>
-    /// <returns>APIÊâßË°åÁªìÊûú</returns>
+    /// <param name="workroot">工作目录</param>
+    /// <param name="parameters">API参数</param>
+    /// <returns>API执行结果</returns>
     public abstract object Execute(string workroot, object? parameters);
 
     /// <summary>
-    /// ÂåÖË£ÖAPIÊâßË°åÁªìÊûú‰∏∫Ê†áÂáÜUnifiedResponseÊ†ºÂºè
+    /// 包装API执行结果为标准UnifiedResponse格式
     /// </summary>
-    /// <param name="resultObj">ÂéüÂßãÊâßË°åÁªìÊûú</param>
-    /// <returns>ÂåÖË£ÖÂêéÁöÑUnifiedResponseÂØπË±°</returns>
+    /// <param name="resultObj">原始执行结果</param>
+    /// <returns>包装后的UnifiedResponse对象</returns>
     protected Task<object> WrapResult(object? resultObj)
     {
         if (resultObj is Task task)
@@ -68,16 +68,16 @@ public abstract class ApiMethodBase : IDisposable
     }
 
     /// <summary>
-    /// APIË∞ÉÁî®ÂÖ•Âè£Ôºå‰∏çÂª∫ËÆÆÁî±Â§ñÈÉ®Áõ¥Êé•Ë∞ÉÁî®Êú¨Á±ªEexcuteÊñπÊ≥ï
+    /// API调用入口，不建议由外部直接调用本类Eexcute方法
     /// </summary>
-    /// <param name="workroot">Â∑•‰ΩúÁõÆÂΩï</param>
-    /// <param name="parameters">APIÂèÇÊï∞</param>
-    /// <returns>Áªü‰∏ÄÊ†ºÂºèÁöÑAPIÊâßË°åÁªìÊûú</returns>
+    /// <param name="workroot">工作目录</param>
+    /// <param name="parameters">API参数</param>
+    /// <returns>统一格式的API执行结果</returns>
     public Task<object> Call(string workroot, object? parameters)
     {
         try
         {
-            dynamic result = Execute(workroot, parameters); // ÊâßË°åÂáΩÊï∞ÔºåÂπ∂Â∞ÜÁªìÊûú‰º†Áªô‰∏≠Èó¥ÈìæÊù•ÂåÖË£Öwarp
+            dynamic result = Execute(workroot, parameters); // 执行函数，并将结果传给中间链来包装warp
             return WrapResult(result);
         }
         catch (Exception ex)
@@ -90,51 +90,51 @@ public abstract class ApiMethodBase : IDisposable
         }
     }
 
-    #region Áªü‰∏ÄÊ†ºÂºèÂ∑•ÂÖ∑ÊñπÊ≥ï
+    #region 统一格式工具方法
 
     /// <summary>
-    /// ÊûÑÂª∫ÊàêÂäüÂìçÂ∫î
+    /// 构建成功响应
     /// </summary>
-    /// <param name="data">ÂìçÂ∫îÊï∞ÊçÆ</param>
+    /// <param name="data">响应数据</param>
     /// <param name="traceId">ÈìæË∑ØËøΩË∏™ID</param>
-    /// <returns>Áªü‰∏ÄÊ†ºÂºèÊàêÂäüÂìçÂ∫î</returns>
+    /// <returns>统一格式成功响应</returns>
     protected UnifiedResponse SuccessResult(object? data = null, string? traceId = null)
     {
         return UnifiedResponse.Ok(data, traceId);
     }
 
     /// <summary>
-    /// ÊûÑÂª∫‰∏öÂä°Â§±Ë¥•ÂìçÂ∫î
+    /// 构建业务失败响应
     /// </summary>
-    /// <param name="code">ÈîôËØØÁ†Å</param>
-    /// <param name="message">ÈîôËØØ‰ø°ÊÅØ</param>
-    /// <param name="details">ÈîôËØØËØ¶ÊÉÖ</param>
+    /// <param name="code">错误码</param>
+    /// <param name="message">错误信息</param>
+    /// <param name="details">错误详情</param>
     /// <param name="traceId">ÈìæË∑ØËøΩË∏™ID</param>
-    /// <returns>Áªü‰∏ÄÊ†ºÂºè‰∏öÂä°Â§±Ë¥•ÂìçÂ∫î</returns>
+    /// <returns>统一格式业务失败响应</returns>
     protected UnifiedResponse FailResult(string code, string message, string? details = null, string? traceId = null)
     {
         return UnifiedResponse.Fail(code, message, details, traceId);
     }
 
     /// <summary>
-    /// ÊûÑÂª∫Á≥ªÁªüÈîôËØØÂìçÂ∫î
+    /// 构建系统错误响应
     /// </summary>
-    /// <param name="message">ÈîôËØØ‰ø°ÊÅØ</param>
-    /// <param name="details">ÈîôËØØËØ¶ÊÉÖ</param>
+    /// <param name="message">错误信息</param>
+    /// <param name="details">错误详情</param>
     /// <param name="traceId">ÈìæË∑ØËøΩË∏™ID</param>
-    /// <returns>Áªü‰∏ÄÊ†ºÂºèÁ≥ªÁªüÈîôËØØÂìçÂ∫î</returns>
+    /// <returns>统一格式系统错误响应</returns>
     protected UnifiedResponse SystemErrorResult(string message, string? details = null, string? traceId = null)
     {
         return UnifiedResponse.SystemError(message, details, traceId);
     }
 
     /// <summary>
-    /// ‰ªéÂèÇÊï∞‰∏≠ÂÆâÂÖ®Ëé∑ÂèñÂ≠óÁ¨¶‰∏≤ÂÄº
+    /// 从参数中安全获取字符串值
     /// </summary>
-    /// <param name="parameters">ÂèÇÊï∞ÂØπË±°</param>
-    /// <param name="key">ÂèÇÊï∞ÈîÆ</param>
-    /// <param name="defaultValue">ÈªòËÆ§ÂÄº</param>
-    /// <returns>ÂèÇÊï∞ÂÄº</returns>
+    /// <param name="parameters">参数对象</param>
+    /// <param name="key">参数键</param>
+    /// <param name="defaultValue">默认值</param>
+    /// <returns>参数值</returns>
     protected string GetStringParameter(object? parameters, string key, string defaultValue = "")
     {
         try
@@ -185,7 +185,7 @@ public abstract class ApiMethodBase : IDisposable
         }
         catch
         {
-            // ÂèÇÊï∞Ëß£ÊûêÂ§±Ë¥•Ôºå‰ΩøÁî®ÈªòËÆ§ÂÄº
+            // 参数解析失败，使用默认值
             return defaultValue;
         }
     }
