@@ -8,7 +8,7 @@ using Xunit;
 namespace BrideRo.Tests;
 
 /// <summary>
-/// 知识库入库：HybridFileMonitor 监控工作区文件，RagFlow 任务上传、解析、保存切片，并向前端发出进度事件（issue 11）
+/// 知识库入库：HybridFileMonitor 监控工作区文件，RagFlow 任务上传、解析、保存切片，并向前端发出进度事件
 /// </summary>
 [Collection("sidecar")]
 public class IngestionTests(SidecarFactory sidecar)

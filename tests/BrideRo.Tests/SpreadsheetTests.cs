@@ -8,7 +8,7 @@ using Xunit;
 namespace BrideRo.Tests;
 
 /// <summary>
-/// issue 9：ExcelHelperClass（经 /api/dotnet/invoke 反射调用）与 /api/spreadsheet 路由
+/// 电子表格：ExcelHelperClass（经 /api/dotnet/invoke 反射调用）与 /api/spreadsheet 路由
 /// </summary>
 [Collection("sidecar")]
 public class SpreadsheetTests(SidecarFactory sidecar)

@@ -7,7 +7,7 @@ using Xunit;
 namespace BrideRo.Tests;
 
 /// <summary>
-/// 鼎信诺导入（issue 6）：归档包内的“SQL Anywhere 库”是 SQLite 文件，由 stubs/dbcapi 的 dbcapi 替身打开。
+/// 鼎信诺导入：归档包内的“SQL Anywhere 库”是 SQLite 文件，由 stubs/dbcapi 的 dbcapi 替身打开。
 /// </summary>
 [Collection("sidecar")]
 public class TallanexTests(SidecarFactory sidecar)
