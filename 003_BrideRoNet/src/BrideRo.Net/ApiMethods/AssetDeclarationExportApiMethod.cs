@@ -40,13 +40,13 @@ namespace BrideRo.Net.ApiMethods
                     case "subjects":
                         return GetSubjects(workroot, parameters);
                     default:
-                        return (UnifiedResponse)FailResult("INVALID_PARAMETERS", $"Unknown action: {action}");
+                        return FailResult("INVALID_PARAMETERS", $"Unknown action: {action}");
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"[AssetDeclarationExportApiMethod] FAILED: {ex}");
-                return (UnifiedResponse)SystemErrorResult(ex.Message, ex.StackTrace);
+                return SystemErrorResult(ex.Message, ex.StackTrace);
             }
         }
 
@@ -63,9 +63,9 @@ namespace BrideRo.Net.ApiMethods
             };
 
             if (string.IsNullOrWhiteSpace(req.SqliteRelPath))
-                return (UnifiedResponse)FailResult("MISSING_PARAMETER", "sqliteRelPath is required (relative to .workdata/accounts)");
+                return FailResult("MISSING_PARAMETER", "sqliteRelPath is required (relative to .workdata/accounts)");
             if (string.IsNullOrWhiteSpace(req.ExportRelPath))
-                return (UnifiedResponse)FailResult("MISSING_PARAMETER", "exportRelPath is required (relative to workroot, e.g. archives/x/申报表-XX.xlsx)");
+                return FailResult("MISSING_PARAMETER", "exportRelPath is required (relative to workroot, e.g. archives/x/申报表-XX.xlsx)");
 
             // provisionSheetMappings: 仅「准备」区使用的科目映射
             if (ParameterHelper.HasParameter(parameters, "provisionSheetMappings"))
@@ -189,11 +189,11 @@ namespace BrideRo.Net.ApiMethods
         {
             var sqliteRelPath = ParameterHelper.GetStringValue(parameters, "sqliteRelPath");
             if (string.IsNullOrWhiteSpace(sqliteRelPath))
-                return (UnifiedResponse)FailResult("MISSING_PARAMETER", "sqliteRelPath is required (relative to .workdata/accounts)");
+                return FailResult("MISSING_PARAMETER", "sqliteRelPath is required (relative to .workdata/accounts)");
 
             var sqlitePath = Path.GetFullPath(Path.Combine(workroot, ".workdata/accounts", sqliteRelPath));
             if (!File.Exists(sqlitePath))
-                return (UnifiedResponse)FailResult("FILE_NOT_FOUND", $"找不到帐套 sqlite 数据库: {sqlitePath}");
+                return FailResult("FILE_NOT_FOUND", $"找不到帐套 sqlite 数据库: {sqlitePath}");
 
             var subjects = AssetDeclarationExportService.QuerySubjects(sqlitePath);
             return SuccessResult(new
