@@ -187,40 +187,21 @@ public class RagFlowSemanticTools
         string fallbackReason,
         string? vectorError = null)
     {
-        // The text fallback must honour the same document / knowledge base filters as the vector search:
-        // filter the LIKE matches, and never pad a filtered query with arbitrary chunks.
+        // The text fallback honours the same document / knowledge base filters as the vector search,
+        // and a filtered query is never padded with arbitrary chunks.
         var hasFilters = !string.IsNullOrEmpty(documentId) || !string.IsNullOrEmpty(documentMd5Hash) || !string.IsNullOrEmpty(kbId);
+        var fallbackResults = await _chunkManager.SearchChunksAsync(query, topResults, documentId, documentMd5Hash, kbId);
 
-        IEnumerable<BrideRo.Net.Models.DocumentChunk> fallbackResults;
-        if (hasFilters)
-        {
-            var candidates = !string.IsNullOrEmpty(documentMd5Hash)
-                ? (await _chunkManager.GetChunksAsync(documentMd5Hash))
-                    .Where(c => c.Content?.Contains(query, StringComparison.OrdinalIgnoreCase) == true)
-                : await _chunkManager.SearchChunksAsync(query, Math.Max(topResults * 20, 500));
-
-            fallbackResults = candidates
-                .Where(c => string.IsNullOrEmpty(documentMd5Hash) || string.Equals(c.Md5Hash, documentMd5Hash, StringComparison.OrdinalIgnoreCase))
-                .Where(c => string.IsNullOrEmpty(documentId) || c.DocumentId == documentId)
-                .Where(c => string.IsNullOrEmpty(kbId) || c.DatasetId == kbId)
-                .Take(topResults)
-                .ToList();
-        }
-        else
-        {
-            fallbackResults = await _chunkManager.SearchChunksAsync(query, topResults);
-        }
-
-        // If fallback results are empty, try to return some chunk data as examples (only when no filter was asked for)
-        var hasTextSearchResults = fallbackResults.Any();
-        if (!hasTextSearchResults && !hasFilters)
+        // If fallback results are empty, try to return some chunk data as examples
+        var hasTextSearchResults = fallbackResults.Any() || hasFilters;
+        if (!hasTextSearchResults)
         {
             _logger.LogInformation("⚠️ [DEBUG] Text search also returned no results, trying to get all available data chunks...");
             fallbackResults = await _chunkManager.GetAllChunksAsync(Math.Max(topResults, 50));
             _logger.LogInformation("📊 [DEBUG] Retrieved {Count} total data chunks", fallbackResults.Count());
         }
 
-        var searchMethod = hasTextSearchResults || hasFilters ? "text_fallback" : "all_chunks_fallback";
+        var searchMethod = hasTextSearchResults ? "text_fallback" : "all_chunks_fallback";
 
         var fallbackContent = fallbackResults.Select(chunk =>
             new
@@ -263,7 +244,7 @@ public class RagFlowSemanticTools
                 fallbackUsed = true,
                 vectorResultsCount = 0,
                 finalResultsCount = fallbackContent.Count,
-                fallbackReason = hasTextSearchResults || hasFilters ? "text_search" : "all_chunks",
+                fallbackReason = hasTextSearchResults ? "text_search" : "all_chunks",
                 originalFallbackReason = fallbackReason,
                 vectorError = vectorError
             }

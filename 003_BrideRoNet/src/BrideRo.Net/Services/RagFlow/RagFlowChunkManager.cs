@@ -70,7 +70,8 @@ namespace BrideRo.Net.Services.RagFlow
         /// <summary>
         /// 搜索分片（按内容）
         /// </summary>
-        public async Task<List<DocumentChunk>> SearchChunksAsync(string searchText, int limit = 10)
+        public async Task<List<DocumentChunk>> SearchChunksAsync(string searchText, int limit = 10,
+            string? documentId = null, string? documentMd5Hash = null, string? datasetId = null)
         {
             try
             {
@@ -89,13 +90,19 @@ namespace BrideRo.Net.Services.RagFlow
                            ImageId, Positions, Questions, CreatedAt, UpdatedAt
                     FROM RagFlowChunks 
                     WHERE Content LIKE @searchPattern AND IsDeleted = 0
+                      AND (@documentId IS NULL OR DocumentId = @documentId)
+                      AND (@md5Hash IS NULL OR UPPER(DocumentMd5Hash) = @md5Hash)
+                      AND (@datasetId IS NULL OR DatasetId = @datasetId)
                     ORDER BY CreatedAt DESC 
                     LIMIT @limit";
 
                 var chunks = await connection.QueryAsync<DocumentChunk>(sql, new
                 {
                     searchPattern = $"%{searchText}%",
-                    limit
+                    limit,
+                    documentId = string.IsNullOrEmpty(documentId) ? null : documentId,
+                    md5Hash = string.IsNullOrEmpty(documentMd5Hash) ? null : documentMd5Hash.ToUpper(),
+                    datasetId = string.IsNullOrEmpty(datasetId) ? null : datasetId
                 });
                 var result = chunks.ToList();
 
