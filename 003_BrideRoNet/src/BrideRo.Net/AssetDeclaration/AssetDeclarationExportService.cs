@@ -1,6 +1,7 @@
 using System.Text;
 using ClosedXML.Excel;
 using BrideRo.Net.Data;
+using BrideRo.Net.Utils;
 using Microsoft.Data.Sqlite;
 
 namespace BrideRo.Net.AssetDeclaration;
@@ -110,10 +111,7 @@ public sealed class AssetDeclarationExportService
             if (string.IsNullOrWhiteSpace(req.ExportRelPath))
                 throw new InvalidOperationException("ExportRelPath 未设置（前端必须给出以 / 开头的相对路径）");
             var normalized = req.ExportRelPath.TrimStart('/', '\\').Replace('\\', '/');
-            var output = Path.GetFullPath(Path.Combine(workroot, normalized));
-            var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(workroot)) + Path.DirectorySeparatorChar;
-            if (!output.StartsWith(rootFull, StringComparison.Ordinal))
-                throw new InvalidOperationException($"ExportRelPath 超出 workroot 范围: {req.ExportRelPath}");
+            var output = PathUtils.GetSafePath(workroot, normalized);
             var outDir = Path.GetDirectoryName(output);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir)) Directory.CreateDirectory(outDir);
             wb.SaveAs(output);

@@ -1,6 +1,7 @@
 using System.Data;
 using ClosedXML.Excel;
 using BrideRo.Net.Data;
+using BrideRo.Net.Utils;
 using Microsoft.Data.Sqlite;
 
 namespace BrideRo.Net.DcfBase;
@@ -102,11 +103,7 @@ public sealed class DcfBaseExportService
                 throw new InvalidOperationException("ExportRelPath 未设置（前端必须给出以 / 开头的相对路径）");
 
             var relPath = req.ExportRelPath!.TrimStart('/', '\\').Replace('\\', '/');
-            var fullPath = Path.GetFullPath(Path.Combine(workroot, relPath));
-            var relToRoot = Path.GetRelativePath(Path.GetFullPath(workroot), fullPath);
-            if (relToRoot == ".." || relToRoot.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)
-                || relToRoot.StartsWith("../", StringComparison.Ordinal) || Path.IsPathRooted(relToRoot))
-                throw new InvalidOperationException("ExportRelPath 超出 workroot 范围: " + req.ExportRelPath);
+            var fullPath = PathUtils.GetSafePath(workroot, relPath);
 
             var dir = Path.GetDirectoryName(fullPath);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
