@@ -1,4 +1,5 @@
 using BrideRo.Net.Models;
+using BrideRo.Net.Utils;
 using Newtonsoft.Json.Linq;
 using System;
 
@@ -106,8 +107,8 @@ namespace BrideRo.Net.ApiMethods
                 if (jo != null) json = (jo["json"] ?? jo["data"] ?? jo["Data"] ?? jo["jsonString"])?.ToString() ?? string.Empty;
                 else
                 {
-                    dynamic p = parameters;
-                    json = (TryGetMember(() => p.json) ?? TryGetMember(() => p.data) ?? TryGetMember(() => p.jsonString))?.ToString() ?? string.Empty;
+                    json = ParameterHelper.GetStringValue(parameters, "json", null) ?? ParameterHelper.GetStringValue(parameters, "data", null)
+                        ?? ParameterHelper.GetStringValue(parameters, "jsonString", null) ?? string.Empty;
                 }
             }
 
@@ -116,12 +117,6 @@ namespace BrideRo.Net.ApiMethods
 
             var response = TELTAVEXPatentLifeCycleGRpcClass.DocumentOutpt_button_Click(workroot, json).GetAwaiter().GetResult();
             return SuccessResult(response);
-        }
-
-        private static object TryGetMember(Func<object> getter)
-        {
-            try { return getter(); }
-            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return null; }
         }
     }
 }
