@@ -449,10 +449,7 @@ public class FileMonitorService : IDisposable
             return;
 
         // Skip if directory should be ignored
-        var isMonitorRoot = string.Equals(
-            Path.TrimEndingDirectorySeparator(Path.GetFullPath(directoryInfo.FullName)),
-            Path.TrimEndingDirectorySeparator(Path.GetFullPath(_monitorPath)),
-            StringComparison.Ordinal);
+        var isMonitorRoot = Path.TrimEndingDirectorySeparator(directoryInfo.FullName) == Path.TrimEndingDirectorySeparator(_monitorPath);
         if (!isMonitorRoot && ShouldIgnoreDirectory(directoryInfo.FullName))
         {
             return;
