@@ -31,18 +31,25 @@ namespace BrideRo.Net.Services.RagFlow
         }
 
         /// <summary>
+        /// 确保数据库和表存在（库文件不存在时经 WorkspaceDatabaseManager 初始化）
+        /// </summary>
+        private void EnsureDatabase()
+        {
+            if (!File.Exists(_databasePath))
+            {
+                _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
+                WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
+            }
+        }
+
+        /// <summary>
         /// 获取文档的所有分片
         /// </summary>
         public async Task<List<DocumentChunk>> GetChunksAsync(string md5Hash)
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
 
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
@@ -75,12 +82,7 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
 
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
@@ -124,12 +126,7 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 // 重要性评分功能已移除，改为按 Id 升序排序
@@ -163,12 +160,7 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 var sql = @"DELETE FROM RagFlowChunks WHERE UPPER(DocumentMd5Hash) = @md5Hash";
@@ -196,12 +188,7 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
                 var sql = "SELECT COUNT(*) as TotalChunks, 0.0 as AvgImportanceScore FROM RagFlowChunks WHERE IsDeleted = 0";
@@ -237,12 +224,7 @@ namespace BrideRo.Net.Services.RagFlow
         {
             try
             {
-                // 确保数据库和表存在
-                if (!File.Exists(_databasePath))
-                {
-                    _logger.LogWarning($"Database file does not exist: {_databasePath}. Initializing through WorkspaceDatabaseManager...");
-                    WorkspaceDatabaseManager.InitializeDatabase(_databasePath, _logger);
-                }
+                EnsureDatabase();
 
                 using var connection = new SqliteConnection($"Data Source={_databasePath}");
 
