@@ -72,7 +72,7 @@ public class SpreadsheetTests(SidecarFactory sidecar)
         {
             files = new[]
             {
-                new { filename = "a.xlsx", content = Convert.ToBase64String(Ledger("明细", ["房屋", "车辆"])) },
+                new { filename = "a.xlsx", content = Convert.ToBase64String(Ledger("明细", ["房屋", "车辆"], extraSheet: "编制说明")) },
                 new { filename = "b.xlsx", content = Convert.ToBase64String(Ledger("明细", ["设备"], extraSheet: "填表说明")) }
             },
             skipsheetnames = new[] { "填表说明" },
@@ -86,6 +86,8 @@ public class SpreadsheetTests(SidecarFactory sidecar)
         var ws = workbook.Worksheet("明细");
         Assert.Equal(["房屋", "车辆", "设备"], Enumerable.Range(3, 3).Select(r => ws.Cell(r, 2).GetString()));
         Assert.Equal("合计", ws.Cell(6, 1).GetString());
+        // 基础文件里没有“序号/合计”的表原样保留，首行不被占位文字覆盖
+        Assert.Equal("备注", workbook.Worksheet("编制说明").Cell(1, 1).GetString());
     }
 
     [Fact]

@@ -616,8 +616,12 @@ namespace BrideRo.Net
             }
 
             int defaultRow = 1;
-            worksheet.Range[defaultRow, 1].Text = "0";
-            worksheet.Range[defaultRow, 2].Text = $"未找到内容 - {fileName}";
+            // 占位只写在空的首行：没有“序号/合计”标记的表（如说明页）首行是原有数据，不能覆盖
+            if (string.IsNullOrEmpty(worksheet.Range[defaultRow, 1].Text) && string.IsNullOrEmpty(worksheet.Range[defaultRow, 2].Text))
+            {
+                worksheet.Range[defaultRow, 1].Text = "0";
+                worksheet.Range[defaultRow, 2].Text = $"未找到内容 - {fileName}";
+            }
             return defaultRow;
         }
 
