@@ -46,7 +46,7 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
     public async Task AssetDeclaration_export_fills_mapped_sheets_from_the_account_db()
     {
         using var root = new TempRoot();
-        CreateAccountDb(root, "acc.sqlite", [.. Balances, ("110101", "股票", "借", "1", 3000m)]);
+        CreateAccountDb(root, "acc.sqlite", [.. Balances, ("110101", "股票", "借", "1", 3000m), ("152101", "出租房屋", "借", "1", 7000m)]);
 
         var result = await sidecar.InvokeAsync("AssetDeclarationExport", root.Path, new
         {
@@ -68,6 +68,8 @@ public class ValuationWorkbookTests(SidecarFactory sidecar)
         Assert.Equal(500000d, workbook.Worksheet("3-1-2银行存款").Cell(7, 7).GetDouble());
         // 交易性股票只进 3-2-1，不再同时计入其他货币资金
         Assert.Equal((3000d, true), (workbook.Worksheet("3-2-1交易性-股票").Cell(7, 7).GetDouble(), workbook.Worksheet("3-1-3其他货币资金").Cell(7, 2).IsEmpty()));
+        // 投资性房地产 152101 不再同时计入其他权益工具投资
+        Assert.True(workbook.Worksheet("4-5其他权益工具投资").Cell(7, 2).IsEmpty());
 
         // 辅助核算：应付账款按 AUX_DETAIL 的 ITEM_NAME 拆行，并带出最近一张凭证
         var payable = workbook.Worksheet("5-5应付账款");

@@ -42,7 +42,7 @@ public static class DeclarationSheetMappings
         new() { SheetName = "4-2持有至到期投资", TopicName = "持有至到期投资", AccountPrefixes = new[] { "1501" }, DataStartRow = 7, BookValueCol = 8, SubjectNameCol = 2 },
         new() { SheetName = "4-3长期应收", TopicName = "长期应收款", AccountPrefixes = new[] { "1531", "1541" }, DataStartRow = 7, BookValueCol = 5, SubjectNameCol = 2, HasAuxDetail = true },
         new() { SheetName = "4-4股权投资", TopicName = "长期股权投资", AccountPrefixes = new[] { "1511", "1512" }, DataStartRow = 7, BookValueCol = 7, SubjectNameCol = 2 },
-        new() { SheetName = "4-5其他权益工具投资", TopicName = "其他权益工具投资", AccountPrefixes = new[] { "1521" }, DataStartRow = 7, BookValueCol = 8, SubjectNameCol = 2 },
+        new() { SheetName = "4-5其他权益工具投资", TopicName = "其他权益工具投资", AccountPrefixes = new[] { "1507", "152199" }, DataStartRow = 7, BookValueCol = 8, SubjectNameCol = 2 },
         new() { SheetName = "4-6其他非流动金融资产", TopicName = "其他非流动金融资产", AccountPrefixes = new[] { "1522", "1523", "1524", "1525", "1526", "1527", "1528", "1529" }, DataStartRow = 7, BookValueCol = 4, SubjectNameCol = 2 },
 
         new() { SheetName = "4-7-1投资性房地产", TopicName = "投资性房地产-房屋(成本)", AccountPrefixes = new[] { "152101", "152111" }, DataStartRow = 9, OriginalValueCol = 10, BookValueCol = 10, BookValueSubCol = 11, HasDepreciationArea = true, DepreciationRowLabel = "扣减累计折旧余额", SubjectNameCol = 3 },
