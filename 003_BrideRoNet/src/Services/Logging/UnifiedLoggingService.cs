@@ -2,6 +2,7 @@ using BrideRo.Net.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
 
 namespace BrideRo.Net.Services
 {
@@ -230,7 +231,9 @@ namespace BrideRo.Net.Services
 
             try
             {
-                var formattedMessage = args.Length != 0 ? string.Format(message, args) : message;
+                // ILogger 式的命名占位符 {Name} 按出现顺序换成 {0}、{1}…，已是序号的占位符与 {{ }} 转义不变
+                int index = 0;
+                var formattedMessage = args.Length != 0 ? string.Format(Regex.Replace(message, @"(?<!\{)\{(?![\d{])[^{}:,]*", _ => "{" + index++), args) : message;
                 var logEntry = new LogEntry
                 {
                     Timestamp = DateTime.UtcNow,
