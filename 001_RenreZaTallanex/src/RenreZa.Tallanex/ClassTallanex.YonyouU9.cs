@@ -323,7 +323,7 @@ namespace RenreZa.Tallanex
                                    + "FROM GL_Entry a , GL_Entry_Trl b ,GL_Voucher c, Base_SOBAccountingPeriod d,CBO_VoucherCategory_Trl e, CBO_Account f, "
                                    + "Base_Currency g "
                                    + " where a.id = b.id AND c.cancel_canceled=0 AND a.Voucher = c.ID and a.currency=g.ID AND c.VoucherCategory=e.ID "
-                                   + " AND f.ID = a.account  AND C.postedPeriod = d.StartAccountPeriod"
+                                   + " AND f.ID = a.account  AND C.postedPeriod = d.StartAccountPeriod AND f.Org =" + zth + " "
                                    + " and e.sysmlflag='" + lstr_orgsysml + "' AND b.sysmlflag='" + lstr_orgsysml + "' "
                                    + "AND c.VoucherDisplayCode not like '核销期初%'"
                                    + " and d.displayname between '" + beginyear + "'+'-'+'" + beginmonth + "' and '" + beginyear + "'+'-'+'" + endmonth + "'"
