@@ -97,7 +97,7 @@ namespace RenreZa.Tallanex
 	    
 	        sqlstr="insert into t_hsmx (dwid,ndid,kjyear,kjmonth,pzbh,pzzl,bh,sm,hbzl,kmbh,hsxmlxbh,hsxmbh,jffse,jffse_f,dffse,dffse_f) ";
 	    	sqlstr=sqlstr+" Select 1,1,"+beginyear+" As kjyear,case when '"+month[i]+"'>'12' then 12 else '"+month[i]+"'  end as kjmonth,a.BELNR As pzbh,a.BLART As pzlx,b.docln As bh,a.bktxt As sm,b.rtcur  As hbzl,c.SAKAN As kmbh,";
-	    	sqlstr=sqlstr+"'lrzx',b.RCNTR as hsxmbh,(Case b.drcrk When 'S' Then b.hsl Else 0 End) As jffse,(Case b.drcrk When 'S' Then b.tsl Else 0 End) As jffse_f ,";
+	    	sqlstr=sqlstr+"'cbzx',b.RCNTR as hsxmbh,(Case b.drcrk When 'S' Then b.hsl Else 0 End) As jffse,(Case b.drcrk When 'S' Then b.tsl Else 0 End) As jffse_f ,";
 	        sqlstr=sqlstr+"(Case b.drcrk When 'H' Then -1*b.hsl Else 0 End) As dffse ,(Case b.drcrk When 'H' Then -1*b.tsl Else 0 End) As dffse_f";
 	    	sqlstr=sqlstr+ " from bkpf"+month[i]+" a,FAGLFLEXA0"+month[i]+"  b ,SKA1 c where c.KTOPL='"+ls_ktopl+"'  and b.BELNR=a.BELNR and b.RACCT=c.saknr" ;
             sqlstr=sqlstr+ "  and b.RCNTR>'' ";
