@@ -186,7 +186,7 @@ public partial class ClassTallanex
                        + " FROM T_Vch a,T_Vch_AssDetail b,T_Vch_Type c "
                        + "where a.id=b.vchid and a.f_stop=0 and a.lb=c.id "
                        + "and isnull(ass" + list[i] + ",'')>'' "
-                       + "  and a.yue>=" + beginmonth + " and a.yue<=" + endmonth + " ";
+                       + "  and a.f_year=" + beginyear + " and a.yue>=" + beginmonth + " and a.yue<=" + endmonth + " ";
             ExecuteNoQuery(sqlstringf);
         }
     }
