@@ -119,13 +119,13 @@ public partial class ClassTallanex
         for (int k = 1; k <= ls_count; k++)
         {
             ls_sql = "insert into c_wb_hsxm_zz(dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,jdfx,ws_qcs_f)" +
-                "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_sl) from (select 科目编号 " +
+                "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_f) from (select 科目编号 " +
                 "as kmbh,币种 as wbzl,(case when f_locate(辅助核算组,'/'," + stringf(k, "00") + ")>0 then " +
                 "substr(left(辅助核算组,f_locate(辅助核算组,'/'," + stringf(k, "00") + ")-1)" +
                 ",f_locate(辅助核算组,'/'," + stringf(k, "00") + "-1)+1) else  case when " +
                 "f_locate(辅助核算组,'/'," + stringf(k, "00") + "-1)>0 " +
                 "then substr(辅助核算组,f_locate(辅助核算组,'/'," + stringf(k, "00") + "-1)+1) end end)  " +
-                "as fzhs,期初余额 as qcs,期初数量 as qcs_sl from 科目余额及发生额 where 会计月度=" + beginmonth + " and " +
+                "as fzhs,期初余额 as qcs,期初外币余额 as qcs_f from 科目余额及发生额 where 会计月度=" + beginmonth + " and " +
                 "len(rtrim(辅助核算组))>0 and 币种<>'人民币') a,c_hsxm_zdb b,会计科目 c where a.fzhs=b.hsxmbh " +
                 "and c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/'," + stringf(k, "00") + ")>0 then " +
                 "substr(left(辅助核算项,f_locate(辅助核算项,'/'," + stringf(k, "00") + ")-1)," +
@@ -137,10 +137,10 @@ public partial class ClassTallanex
         }
         //手工最后一级
         ls_sql = "insert into c_wb_hsxm_zz(dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,jdfx,ws_qcs_f)" +
-            "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_sl) from (" +
+            "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_f) from (" +
             "select 科目编号 as kmbh,币种 as wbzl,(case when f_locate(辅助核算组,'/'," +
             stringf(ls_count, "00") + ")>0 then substr(辅助核算组,f_locate(辅助核算组,'/'," +
-            stringf(ls_count, "00") + ")+1) end)  as fzhs,期初余额 as qcs,期初数量 as qcs_sl " +
+            stringf(ls_count, "00") + ")+1) end)  as fzhs,期初余额 as qcs,期初外币余额 as qcs_f " +
             "from 科目余额及发生额 where 会计月度=" + beginmonth + " and len(rtrim(辅助核算组))>0 " +
             "and 币种<>'人民币') a,c_hsxm_zdb b,会计科目 c where a.fzhs=b.hsxmbh and c.科目编号=a.kmbh " +
             "and (case when f_locate(辅助核算项,'/'," + stringf(ls_count, "00") + ")>0 then " +
@@ -149,9 +149,9 @@ public partial class ClassTallanex
         ExecuteNoQuery(ls_sql);
 
         ls_sql = "insert into c_wb_hsxm_zz(dwid,ndid,kmbh,wbzl,hsxmlxbh,hsxmbh,ws_qcs,jdfx,ws_qcs_f)" +
-            "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_sl) from (" +
+            "select 1,1,a.kmbh,a.wbzl,b.hsxmlxbh,a.fzhs,sum(qcs),'',sum(qcs_f) from (" +
             "select 科目编号 as kmbh,币种 as wbzl,(case when f_locate(辅助核算组,'/',1)=0 " +
-            "then 辅助核算组 end)  as fzhs,期初余额 as qcs,期初数量 as qcs_sl from 科目余额及发生额 where " +
+            "then 辅助核算组 end)  as fzhs,期初余额 as qcs,期初外币余额 as qcs_f from 科目余额及发生额 where " +
             "会计月度=" + beginmonth + " and len(rtrim(辅助核算组))>0 and 币种<>'人民币') a,c_hsxm_zdb b,会计科目 c where " +
             "a.fzhs=b.hsxmbh and c.科目编号=a.kmbh and (case when f_locate(辅助核算项,'/',1)=0 " +
             "then 辅助核算项  end)=b.hsxmlxmc group by a.kmbh,b.hsxmlxbh,a.fzhs,a.wbzl";
